@@ -16,6 +16,12 @@ namespace Syvatia.Plugin
         /// Defaults to 3 for every profile below, since none overrides it.
         /// </summary>
         public int ConsecutiveTimeoutsBeforeReconnect = 3;
+        /// <summary>
+        /// The frame size requested from SimHub and sent as JPEG. 800x480 for every profile below,
+        /// since none overrides it.
+        /// </summary>
+        public int RenderWidth = 800;
+        public int RenderHeight = 480;
 
         /// <summary>
         /// This is the only profile that sets SupportsMultipleDevices; the others keep false.

@@ -28,12 +28,6 @@ namespace Syvatia.Plugin
         public byte Blue;
     }
 
-    internal enum CsdWideConnectionState
-    {
-        Connected = 0,
-        Disconnected = 1
-    }
-
     internal enum CsdWideTouchStatus
     {
         None = 0,

@@ -104,7 +104,7 @@ namespace Syvatia.Plugin
             _profile.Validate();
         }
 
-        public struct ConnectedDeviceInfo
+        public sealed class ConnectedDeviceInfo
         {
             public string DeviceId;
             public string DeviceName;
@@ -292,7 +292,7 @@ namespace Syvatia.Plugin
         /// The length is little-endian in bytes 10–13, and bytes 6–9 stay zero. For example,
         /// 480x320x2 = 307200 = 0x0004B000 is written as 00 B0 04 00.
         /// </summary>
-        private static byte[] PackDirectMode(byte function, uint length)
+        internal static byte[] PackDirectMode(byte function, uint length)
         {
             byte[] packet = new byte[14];
             WritePacketHeader(packet, function);

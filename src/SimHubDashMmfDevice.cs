@@ -16,6 +16,12 @@ namespace Syvatia.Plugin
         // BGRA8888 bytes for a 1920x1080 frame.
         private const int RenderBufferSize = 1920 * 1080 * 4;
         /// <summary>
+        /// A display buffer: RenderBufferSize bytes of pixels, an int update count and 128 bytes
+        /// of expansion. It is reached by offset, not through a struct, because Mono refuses a
+        /// value type over 1 MB.
+        /// </summary>
+        private const int RenderBufferStride = RenderBufferSize + 4 + 128;
+        /// <summary>
         /// 1024 * 3 * 2 = 6144 bytes per LED buffer. It is part of the shared header layout, so
         /// changing it moves every later offset.
         /// </summary>
@@ -92,7 +98,7 @@ namespace Syvatia.Plugin
                 var renderMmfName = MmfDeviceIndexHelper.RenderMmfName(key, identifier1, identifier2);
                 // The header holds two 1920x1080x4 display buffers, so this map is over 16.5 MB
                 // whatever width and height are.
-                var renderSize = sizeof(MmfHeaderV3);
+                var renderSize = RenderMapSize;
                 renderMap = MemoryMappedFile.CreateOrOpen(renderMmfName, renderSize, MemoryMappedFileAccess.ReadWrite);
                 renderAccessor = renderMap.CreateViewAccessor(0, renderSize, MemoryMappedFileAccess.ReadWrite);
                 renderAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref renderPointer);
@@ -445,7 +451,8 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// Pack = 1 leaves no padding after bool fields. Adding, removing or resizing any field
-        /// shifts every later offset that SimHub reads.
+        /// shifts every later offset that SimHub reads. The render map holds this header, the two
+        /// display buffers, then MmfLedsV3.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private unsafe struct MmfHeaderV3
@@ -482,8 +489,14 @@ namespace Syvatia.Plugin
             public int DisplayBytesPerRow;
             public int DisplayBrightness;
             public fixed byte DisplayRenderingHeaderExpansion[128];
-            public RenderBuffer DisplayRenderBuffer1;
-            public RenderBuffer DisplayRenderBuffer2;
+        }
+
+        /// <summary>
+        /// The LED section of the render map, which starts right after the second display buffer.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        private unsafe struct MmfLedsV3
+        {
             public int LedsBufferCurrentlyWritten;
             public int LedsLastFilledBuffer;
             public int LedsWriteCount;
@@ -502,14 +515,6 @@ namespace Syvatia.Plugin
             public bool CursorPressed;
             public int CursorCoordinatesX;
             public int CursorCoordinatesY;
-        }
-
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private unsafe struct RenderBuffer
-        {
-            public fixed byte Buffer[RenderBufferSize];
-            public int UpdateCount;
-            public fixed byte RenderBufferExpansion[128];
         }
 
         private enum TouchMode

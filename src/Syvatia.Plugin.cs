@@ -645,7 +645,9 @@ namespace Syvatia.Plugin {
         public void DataUpdate(PluginManager pluginManager, ref GameData data) {
             Update300GtData(pluginManager);
             UpdateMax01Data(pluginManager);
+            UpdateMax01V2Data(pluginManager);
             Update310ApexData(pluginManager);
+            UpdateGp290V2Data(pluginManager);
             UpdateWheel280FrData(pluginManager);
             UpdateHaoData(pluginManager);
         }
@@ -765,6 +767,21 @@ namespace Syvatia.Plugin {
             pluginManager.AddProperty("Syvatia.MAX01.CurrentPopupLeftText", GetType(), 0);
             pluginManager.AddProperty("Syvatia.MAX01.CurrentPopupRightText", GetType(), 0);
             pluginManager.AddProperty("Syvatia.MAX01.EncoderRemapEnable", GetType(), 0);
+
+            pluginManager.AddProperty("Syvatia.MAX01R.BandUpLeft", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.MAX01R.BandUpRight", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.MAX01R.BandDownLeft", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.MAX01R.BandDownRight", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.MAX01R.CurrentPopupLeftText", GetType(), "");
+            pluginManager.AddProperty("Syvatia.MAX01R.CurrentPopupRightText", GetType(), "");
+            pluginManager.AddProperty("Syvatia.MAX01R.EncoderRemapEnable", GetType(), 0);
+
+            pluginManager.AddProperty("Syvatia.290GPX.BandLeft", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.290GPX.BandMiddle", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.290GPX.BandRight", GetType(), 0);
+            pluginManager.AddProperty("Syvatia.290GPX.CurrentPopupLeftText", GetType(), "");
+            pluginManager.AddProperty("Syvatia.290GPX.CurrentPopupRightText", GetType(), "");
+            pluginManager.AddProperty("Syvatia.290GPX.EncoderRemapEnable", GetType(), 0);
 
             // Registered with 0 and then immediately replaced by the version string.
             pluginManager.AddProperty("Syvatia.Plugin.Version", GetType(), 0);
@@ -1212,7 +1229,7 @@ namespace Syvatia.Plugin {
             if (now >= _nextHyperpoleRegistrationUtc) {
                 _nextHyperpoleRegistrationUtc = now.AddSeconds(1);
                 var connectedDevices = MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Hyperpole);
-                // When nothing is connected, an empty default entry is registered.
+                // When nothing is connected, null is passed and nothing is registered.
                 cooperation.RegisterHyperpoleDevice(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
             }
 
