@@ -91,7 +91,7 @@ namespace Syvatia.Plugin
                     return false;
                 }
 
-                if (sendThread != null && mmfDevice != null && IsUsbOpenCore)
+                if (sendThread != null && IsUsbOpenCore)
                 {
                     return true;
                 }
