@@ -234,7 +234,7 @@ namespace Syvatia.Plugin
         private void SetWheel280FrOperationBusy(bool busy, string status)
         {
             _wheel280FrOperationBusy = busy;
-            wheel280Fr_sync_button.IsEnabled = false;
+            wheel280Fr_sync_button.IsEnabled = !busy;
             wheel280Fr_save_button.IsEnabled = !busy;
             wheel280Fr_grid.IsEnabled = !busy;
             wheel280Fr_operation_status.Text = status;
@@ -1287,13 +1287,12 @@ namespace Syvatia.Plugin
         }
 
         /// <summary>
-        /// Sets the busy flag the 290 GPX gate reads. The save button and status follow the busy
-        /// state.
+        /// Sets the busy flag the 290 GPX gate reads. The buttons and status follow the busy state.
         /// </summary>
         private void SetGp290V2OperationBusy(bool busy, string status)
         {
             gp290v2OperationBusy = busy;
-            gp290v2_sync_button.IsEnabled = false;
+            gp290v2_sync_button.IsEnabled = !busy;
             gp290v2_save_button.IsEnabled = !busy;
             gp290v2_operation_status.Text = status;
         }
