@@ -165,14 +165,57 @@ namespace Syvatia.Plugin
         }
 
         /// <summary>
-        /// A frame is a duplicate when its content was already sent on this connection.
+        /// Reads SimHub's frame and applies the gates the services share: a failed read restarts
+        /// stableFrameCount, a frame of another size waits, frames are paced, and a frame whose
+        /// content was already sent on this connection generation is counted and skipped. True
+        /// when the frame is to be sent.
         /// </summary>
-        protected bool IsDuplicateFrame(ulong frameHash, int generation)
+        protected bool TryReadFrameToSend(SimHubDashMmfDevice source, int width, int height, int generation, out byte[] bgra, out ulong frameHash)
         {
+            frameHash = 0;
+            int sourceWidth;
+            int sourceHeight;
+            Stopwatch timer = Stopwatch.StartNew();
+            if (!source.TryReadFrame(out bgra, out sourceWidth, out sourceHeight))
+            {
+                stableFrameCount = 0;
+                return false;
+            }
+
+            readMsTotal += timer.Elapsed.TotalMilliseconds;
+            readFrameCount++;
+            if (stableFrameCount < 10)
+            {
+                stableFrameCount++;
+            }
+
+            if (sourceWidth != width || sourceHeight != height)
+            {
+                LogDelayStatus("waiting for " + width + "x" + height + " frame, current=" + sourceWidth + "x" + sourceHeight);
+                return false;
+            }
+
+            timer.Restart();
+            frameHash = MmfFrameHash.ComputeHash(bgra, width, height);
+            hashMsTotal += timer.Elapsed.TotalMilliseconds;
+            if (!CanSendFrameYet())
+            {
+                LogFrameStatsIfNeeded();
+                return false;
+            }
+
+            bool duplicate;
             lock (frameHashLock)
             {
-                return hasLastFrameHash && lastFullFrameUsbGeneration == generation && lastFrameHash == frameHash;
+                duplicate = hasLastFrameHash && lastFullFrameUsbGeneration == generation && lastFrameHash == frameHash;
             }
+            if (duplicate)
+            {
+                duplicateFrameCount++;
+                LogFrameStatsIfNeeded();
+                return false;
+            }
+            return true;
         }
 
         protected void MarkFrameSent(ulong frameHash, int generation)

@@ -120,49 +120,14 @@ namespace Syvatia.Plugin
                 return;
 
             byte[] currentBgra;
-            int sourceWidth;
-            int sourceHeight;
-            Stopwatch timer = Stopwatch.StartNew();
-            if (!currentMmfDevice.TryReadFrame(out currentBgra, out sourceWidth, out sourceHeight))
-            {
-                stableFrameCount = 0;
-                return;
-            }
-
-            readMsTotal += timer.Elapsed.TotalMilliseconds;
-            readFrameCount++;
-            if (stableFrameCount < 10)
-            {
-                stableFrameCount++;
-            }
-
-            if (sourceWidth != profile.RenderWidth || sourceHeight != profile.RenderHeight)
-            {
-                LogDelayStatus("waiting for " + profile.RenderWidth + "x" + profile.RenderHeight + " frame, current=" + sourceWidth + "x" + sourceHeight);
-                return;
-            }
-
-            timer.Restart();
-            ulong frameHash = MmfFrameHash.ComputeHash(currentBgra, sourceWidth, sourceHeight);
-            hashMsTotal += timer.Elapsed.TotalMilliseconds;
-
-            if (!CanSendFrameYet())
-            {
-                LogFrameStatsIfNeeded();
-                return;
-            }
-
+            ulong frameHash;
             int generation = currentDevice.ConnectionGeneration;
-            if (IsDuplicateFrame(frameHash, generation))
-            {
-                duplicateFrameCount++;
-                LogFrameStatsIfNeeded();
+            if (!TryReadFrameToSend(currentMmfDevice, profile.RenderWidth, profile.RenderHeight, generation, out currentBgra, out frameHash))
                 return;
-            }
 
-            timer.Restart();
+            Stopwatch timer = Stopwatch.StartNew();
             RotateFlipType rotation = ReverseDisplayEnabled ? RotateFlipType.Rotate180FlipNone : RotateFlipType.RotateNoneFlipNone;
-            byte[] jpegBytes = encoder.EncodeBgraToJpeg(currentBgra, sourceWidth, sourceHeight, rotation, JpegQuality, MaxJpegBytes);
+            byte[] jpegBytes = encoder.EncodeBgraToJpeg(currentBgra, profile.RenderWidth, profile.RenderHeight, rotation, JpegQuality, MaxJpegBytes);
             encodeMsTotal += timer.Elapsed.TotalMilliseconds;
             if (jpegBytes == null)
             {

@@ -38,7 +38,6 @@ namespace Syvatia.Plugin
         /// </summary>
         public MmfRgb565DisplayService(MmfRgb565DeviceProfile profile, Func<int, bool> sendBrightness)
         {
-            profile.Validate();
             this.profile = profile;
             this.sendBrightness = sendBrightness;
         }
@@ -136,50 +135,15 @@ namespace Syvatia.Plugin
                 return;
 
             byte[] currentBgra;
-            int sourceWidth;
-            int sourceHeight;
-            Stopwatch timer = Stopwatch.StartNew();
-            if (!currentMmfDevice.TryReadFrame(out currentBgra, out sourceWidth, out sourceHeight))
-            {
-                stableFrameCount = 0;
-                return;
-            }
-
-            readMsTotal += timer.Elapsed.TotalMilliseconds;
-            readFrameCount++;
-            if (stableFrameCount < 10)
-            {
-                stableFrameCount++;
-            }
-
-            if (sourceWidth != profile.LogicalWidth || sourceHeight != profile.LogicalHeight)
-            {
-                LogDelayStatus("waiting for " + profile.LogicalWidth + "x" + profile.LogicalHeight + " frame, current=" + sourceWidth + "x" + sourceHeight);
-                return;
-            }
-
-            timer.Restart();
-            ulong frameHash = MmfFrameHash.ComputeHash(currentBgra, sourceWidth, sourceHeight);
-            hashMsTotal += timer.Elapsed.TotalMilliseconds;
-
-            if (!CanSendFrameYet())
-            {
-                LogFrameStatsIfNeeded();
-                return;
-            }
-
+            ulong frameHash;
             int generation = currentDevice.ConnectionGeneration;
-            if (IsDuplicateFrame(frameHash, generation))
-            {
-                duplicateFrameCount++;
-                LogFrameStatsIfNeeded();
+            if (!TryReadFrameToSend(currentMmfDevice, profile.LogicalWidth, profile.LogicalHeight, generation, out currentBgra, out frameHash))
                 return;
-            }
 
-            timer.Restart();
+            Stopwatch timer = Stopwatch.StartNew();
             byte[] nativeRgb565 = PackNativeRgb565(currentBgra);
-            // A partial draw needs a whole frame sent on this connection, which the duplicate
-            // check above has just compared against.
+            // A partial draw is compared against the panel, so it needs a whole frame sent on
+            // this connection first.
             byte[] panel = panelRgb565;
             bool wholeFrame = !PartialDrawEnabled || panel == null || !hasLastFrameHash || lastFullFrameUsbGeneration != generation;
             int x = 0;

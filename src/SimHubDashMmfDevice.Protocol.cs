@@ -97,9 +97,10 @@ namespace Syvatia.Plugin
                 // UTF-16, cut to 63 characters so a terminating zero always fits.
                 char* requester = header->Requester;
                 string name = deviceName ?? string.Empty;
+                int length = Math.Min(name.Length, 63);
                 for (int i = 0; i < 64; i++)
                 {
-                    requester[i] = i < Math.Min(name.Length, 63) ? name[i] : '\0';
+                    requester[i] = i < length ? name[i] : '\0';
                 }
                 header->RequestActive = true;
             }
