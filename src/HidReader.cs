@@ -109,12 +109,13 @@ namespace Syvatia.Plugin
             {
                 byte[] buffer = new byte[current.Device.GetMaxInputReportLength()];
                 current.ReadTimeout = timeoutMs;
+                int length;
                 do
                 {
-                    int length = current.Read(buffer, 0, buffer.Length);
+                    length = current.Read(buffer, 0, buffer.Length);
                     report = new byte[length];
                     Array.Copy(buffer, report, length);
-                } while (timeoutMs == 0);
+                } while (timeoutMs == 0 && length > 0);
             }
             catch (TimeoutException)
             {
