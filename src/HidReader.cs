@@ -8,8 +8,9 @@ namespace Syvatia.Plugin
 {
     /// <summary>
     /// One top-level collection of a HID device, picked by vendor id, product id and usage. Every
-    /// failure is caught here, because the scan timer calls this class without a try. An I/O
-    /// failure closes the stream, so DeviceConnected turns false and the next scan reopens it.
+    /// failure of the members the scan timer calls is caught here, because it calls them without
+    /// a try. An I/O failure or an unplug closes the stream, so DeviceConnected turns false and
+    /// the next scan reopens it.
     /// </summary>
     internal sealed class HidReader : IDisposable
     {
@@ -33,20 +34,55 @@ namespace Syvatia.Plugin
             this.usage = usage;
         }
 
+        /// <summary>
+        /// False once the opened device is no longer among the devices of vid and pid: HidSharp
+        /// does not close a stream when its device goes away. The stream is dropped then. When
+        /// enumeration fails, the open stream is kept.
+        /// </summary>
         public bool DeviceConnected()
         {
+            HidStream current;
             lock (syncRoot)
             {
-                return stream != null;
+                current = stream;
             }
+            if (current == null)
+            {
+                return false;
+            }
+
+            try
+            {
+                string path = current.Device.DevicePath;
+                if (DeviceList.Local.GetHidDevices(vid, pid).Any(device => device.DevicePath == path))
+                {
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                return true;
+            }
+            Drop(current);
+            return false;
         }
 
         /// <summary>
-        /// Opens the first device of vid and pid that has a top-level collection of usage.
+        /// Opens the first device of vid and pid that has a top-level collection of usage. False
+        /// when enumeration fails.
         /// </summary>
         public bool OpenDevice(int vid, int pid, int usage)
         {
-            HidDevice device = FindDevices(vid, pid, usage).FirstOrDefault();
+            HidDevice device;
+            try
+            {
+                device = FindDevices(vid, pid, usage).FirstOrDefault();
+            }
+            catch (Exception ex)
+            {
+                LogEnumerationError(ex);
+                return false;
+            }
             return device != null && Open(device);
         }
 
@@ -181,24 +217,17 @@ namespace Syvatia.Plugin
         /// <summary>
         /// The devices of vid and pid that have a top-level collection of usage; only the low 16
         /// bits, the usage id, are compared. A device whose report descriptor cannot be read is
-        /// left out.
+        /// left out. An enumeration failure is thrown to the caller.
         /// </summary>
         internal static List<HidDevice> FindDevices(int vid, int pid, int usage)
         {
             List<HidDevice> devices = new List<HidDevice>();
-            try
+            foreach (HidDevice device in DeviceList.Local.GetHidDevices(vid, pid))
             {
-                foreach (HidDevice device in DeviceList.Local.GetHidDevices(vid, pid))
+                if (HasTopLevelUsage(device, usage))
                 {
-                    if (HasTopLevelUsage(device, usage))
-                    {
-                        devices.Add(device);
-                    }
+                    devices.Add(device);
                 }
-            }
-            catch (Exception ex)
-            {
-                LogEnumerationError(ex);
             }
             return devices;
         }

@@ -5,8 +5,8 @@ using System.Threading;
 namespace Syvatia.Plugin
 {
     /// <summary>
-    /// Forwards SimHub's dashboard frames to one device. A send loop on its own thread calls
-    /// SendCurrentFrame every GetSendIntervalMs until the service is disposed. The subclass owns
+    /// Forwards SimHub's dashboard frames to one device. A send loop on its own thread starts a
+    /// SendCurrentFrame pass every GetSendIntervalMs until the service is disposed. The subclass owns
     /// the device and the frame format; this class owns the connect, disconnect and dispose
     /// order, the pacing, the duplicate state and the throttled logs.
     /// </summary>
@@ -26,7 +26,7 @@ namespace Syvatia.Plugin
         private volatile bool disposed;
         private volatile bool canSendFrames;
         private bool usbDeviceCreated;
-        private double lastFrameSlotMs = double.MinValue;
+        private double nextFrameSlotMs = double.MinValue;
         private DateTime lastDelayLogUtc = DateTime.MinValue;
         private DateTime statsWindowStartUtc = DateTime.UtcNow;
 
@@ -149,18 +149,20 @@ namespace Syvatia.Plugin
         }
 
         /// <summary>
-        /// True at most once per GetSendIntervalMs; the send loop sleeps that long after each
-        /// pass, so a pass that reaches this check normally passes it.
+        /// True once per slot of GetSendIntervalMs. The slots follow one another, so a pass that
+        /// reaches this check up to half an interval before its slot still passes it, and one
+        /// that comes late moves the next slot back by the delay instead of bunching frames.
         /// </summary>
         protected bool CanSendFrameYet()
         {
             double now = pacingClock.Elapsed.TotalMilliseconds;
-            if (now - lastFrameSlotMs < GetSendIntervalMs())
+            int interval = GetSendIntervalMs();
+            if (now < nextFrameSlotMs - interval / 2.0)
             {
                 return false;
             }
 
-            lastFrameSlotMs = now;
+            nextFrameSlotMs = Math.Max(nextFrameSlotMs, now) + interval;
             return true;
         }
 
@@ -333,8 +335,13 @@ namespace Syvatia.Plugin
             }
         }
 
+        /// <summary>
+        /// Starts a pass every GetSendIntervalMs: after a pass it waits only for what is left of
+        /// the interval. A pass that overruns starts the next one at once, without catching up.
+        /// </summary>
         private void SendLoop()
         {
+            double nextPassMs = pacingClock.Elapsed.TotalMilliseconds;
             while (!disposed)
             {
                 try
@@ -345,7 +352,10 @@ namespace Syvatia.Plugin
                 {
                     SimHub.Logging.Current.Error(DeviceName + " display send loop failed: " + ex);
                 }
-                Thread.Sleep(Math.Max(1, GetSendIntervalMs()));
+
+                double now = pacingClock.Elapsed.TotalMilliseconds;
+                nextPassMs = Math.Max(nextPassMs + Math.Max(1, GetSendIntervalMs()), now);
+                Thread.Sleep((int)Math.Ceiling(nextPassMs - now));
             }
         }
 

@@ -59,7 +59,7 @@ namespace Syvatia.Plugin
                 }
 
                 bitmap.RotateFlip(rotation);
-                for (int currentQuality = Math.Max(1, Math.Min(100, quality)); ; currentQuality -= QualityStep)
+                for (int currentQuality = Math.Max(1, Math.Min(100, quality)); ; currentQuality = Math.Max(MinimumQuality, currentQuality - QualityStep))
                 {
                     byte[] jpeg = Encode(bitmap, currentQuality);
                     if (jpeg.Length <= maxBytes)

@@ -7,14 +7,14 @@ namespace Syvatia.Plugin
 {
     /// <summary>
     /// The USB side of a JPEG display. Each frame goes out as a 14-byte control header in the
-    /// RGB565 layout, with function 3 and the JPEG's byte count, followed by a bulk transfer of the
-    /// JPEG.
+    /// RGB565 layout, with the JPEG's byte count, followed by a bulk transfer of the JPEG. The code
+    /// gives no JPEG header: the layout, function 3, the interface and the timeout are chosen.
     /// </summary>
     internal sealed class MmfJpegUsbDevice : MmfUsbDeviceBase
     {
         private const byte JpegFunction = 3;
         /// <summary>
-        /// Interface 0 carries the HID command channel of the same device.
+        /// Chosen: interface 1, leaving interface 0 to the HID command channel.
         /// </summary>
         private const int UsbInterfaceIndex = 1;
         private const uint TransferTimeoutMs = 1000;
@@ -26,7 +26,7 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// One device found by MmfJpegDevice.EnumerateConnectedDevices, which sets DeviceId to the
-        /// raw serial of a device whose writer collection answers.
+        /// raw serial of a device whose HID writer collection is listed.
         /// </summary>
         public sealed class ConnectedDeviceInfo
         {
@@ -42,8 +42,8 @@ namespace Syvatia.Plugin
             }
 
             /// <summary>
-            /// A listed device answers on its HID command channel, which is the mode the
-            /// cooperation registers; only an entry without a serial cannot be registered.
+            /// A listed device has a HID command channel, which is the mode the cooperation
+            /// registers; only an entry without a serial cannot be registered.
             /// </summary>
             public bool IsCsdDevMode()
             {

@@ -96,8 +96,8 @@ namespace Syvatia.Plugin
                 indexAccessor.SafeMemoryMappedViewHandle.AcquirePointer(ref indexPointer);
 
                 var renderMmfName = MmfDeviceIndexHelper.RenderMmfName(key, identifier1, identifier2);
-                // The header holds two 1920x1080x4 display buffers, so this map is over 16.5 MB
-                // whatever width and height are.
+                // The map holds the header, then two 1920x1080x4 display buffers, so it is over
+                // 16.5 MB whatever width and height are.
                 var renderSize = RenderMapSize;
                 renderMap = MemoryMappedFile.CreateOrOpen(renderMmfName, renderSize, MemoryMappedFileAccess.ReadWrite);
                 renderAccessor = renderMap.CreateViewAccessor(0, renderSize, MemoryMappedFileAccess.ReadWrite);

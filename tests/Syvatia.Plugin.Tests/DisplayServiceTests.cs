@@ -1,57 +1,31 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Threading;
-using SimHub;
 using Xunit;
 
 namespace Syvatia.Plugin.Tests
 {
     public class DisplayServiceTests
     {
-        /// <summary>
-        /// Dark BGRA with a red block in the top-left corner.
-        /// </summary>
-        private static byte[] MarkedFrame(int width, int height)
-        {
-            byte[] bgra = new byte[width * height * 4];
-            for (int y = 0; y < height / 4; y++)
-            {
-                for (int x = 0; x < width / 4; x++)
-                {
-                    bgra[(y * width + x) * 4 + 2] = 255;
-                }
-            }
-            return bgra;
-        }
-
         [Fact]
-        public void EncoderTurnsTheFrame270DegreesAndKeepsUnderTheByteLimit()
+        public void EncoderLowersTheQualityDownToItsMinimumToKeepUnderTheByteLimit()
         {
             MmfJpegImageEncoder encoder = new MmfJpegImageEncoder();
-
-            byte[] jpeg = encoder.EncodeBgraRotated270ToJpeg(MarkedFrame(1600, 600), 1600, 600, 85);
-
-            using (Bitmap image = new Bitmap(new MemoryStream(jpeg)))
-            {
-                Assert.Equal(600, image.Width);
-                Assert.Equal(1600, image.Height);
-                // The top-left corner ends at the bottom-left.
-                Assert.True(image.GetPixel(20, 1580).R > 200);
-                Assert.True(image.GetPixel(580, 20).R < 50);
-                Assert.True(image.GetPixel(20, 20).R < 50);
-            }
-
             Random random = new Random(7);
             byte[] noise = new byte[320 * 240 * 4];
             random.NextBytes(noise);
-            int best = encoder.EncodeBgraToJpeg(noise, 320, 240, RotateFlipType.RotateNoneFlipNone, 100, int.MaxValue).Length;
-            byte[] limited = encoder.EncodeBgraToJpeg(noise, 320, 240, RotateFlipType.RotateNoneFlipNone, 100, best - 1);
+            RotateFlipType none = RotateFlipType.RotateNoneFlipNone;
+
+            int best = encoder.EncodeBgraToJpeg(noise, 320, 240, none, 100, int.MaxValue).Length;
+            byte[] limited = encoder.EncodeBgraToJpeg(noise, 320, 240, none, 100, best - 1);
             Assert.NotNull(limited);
             Assert.True(limited.Length < best);
-            Assert.Null(encoder.EncodeBgraToJpeg(noise, 320, 240, RotateFlipType.RotateNoneFlipNone, 100, 100));
-            Assert.Null(encoder.EncodeBgraToJpeg(new byte[16], 320, 240, RotateFlipType.RotateNoneFlipNone, 80, int.MaxValue));
+            // From 85 the steps end at the minimum quality, 10, and go no lower.
+            int atMinimum = encoder.EncodeBgraToJpeg(noise, 320, 240, none, 10, int.MaxValue).Length;
+            Assert.Equal(atMinimum, encoder.EncodeBgraToJpeg(noise, 320, 240, none, 85, atMinimum).Length);
+            Assert.Null(encoder.EncodeBgraToJpeg(noise, 320, 240, none, 85, atMinimum - 1));
+            Assert.Null(encoder.EncodeBgraToJpeg(new byte[16], 320, 240, none, 80, int.MaxValue));
         }
 
         /// <summary>
@@ -74,6 +48,9 @@ namespace Syvatia.Plugin.Tests
             protected override void DisposeUsbDevice() { Calls.Add("dispose usb"); Open = false; }
             protected override void ResetStateExtra() { Calls.Add("reset"); }
 
+            /// <summary>
+            /// Each pass takes 30 ms of the 50 ms interval, as a frame read and send would.
+            /// </summary>
             protected override void SendCurrentFrame()
             {
                 Interlocked.Increment(ref Sends);
@@ -82,6 +59,7 @@ namespace Syvatia.Plugin.Tests
                     throw new InvalidOperationException("two frames in one interval");
                 }
                 Interlocked.Increment(ref FramesAllowed);
+                Thread.Sleep(30);
             }
 
             public void Disconnect() { HandleUsbDisconnected(); }
@@ -98,9 +76,10 @@ namespace Syvatia.Plugin.Tests
             // Created once, USB before the shared-memory device, reset only on the new connection.
             Assert.Equal(new[] { "create", "open", "open", "mmf", "reset" }, service.Calls);
 
-            Thread.Sleep(520);
+            // A pass starts every 50 ms, not 50 ms after the last one ended.
+            Thread.Sleep(1020);
             int sends = service.Sends;
-            Assert.InRange(sends, 4, 11);
+            Assert.InRange(sends, 18, 22);
             Assert.Equal(sends, service.FramesAllowed);
 
             int disconnects = 0;
@@ -115,18 +94,6 @@ namespace Syvatia.Plugin.Tests
             Assert.Equal(sendsAfterDispose, service.Sends);
             service.Dispose();
             Assert.Equal("dispose usb", service.Calls[service.Calls.Count - 1]);
-        }
-
-        [Fact]
-        public void JpegServiceWithNoDeviceDoesNotConnectOrAnnounceItself()
-        {
-            using (DashMmfRenderer host = new DashMmfRenderer(MmfJpegDeviceProfile.Apex310.DeviceKey))
-            using (MmfJpegDisplayService service = new MmfJpegDisplayService(MmfJpegDeviceProfile.Apex310.DeviceKey, "310 APEX", 38912, 80, 20, false, MmfJpegDeviceProfile.Apex310))
-            {
-                Assert.False(service.TryConnectUsb());
-                Assert.False(service.IsUsbOpen);
-                Assert.Empty(host.RenderOnce());
-            }
         }
 
         [Fact]

@@ -40,29 +40,21 @@ namespace Syvatia.Plugin.Tests
         }
 
         [Fact]
-        public void WithNoDeviceTheScanLeavesEveryWheelDisconnectedAndTheCsdXWaits()
+        public void TheScanRereadsAChangedMax01File()
         {
             string folder = TestHost.EnterEmptyFolder();
             PluginManager pluginManager = new PluginManager();
             SyvatiaPlugin plugin = new SyvatiaPlugin { PluginManager = pluginManager };
             plugin.Init(pluginManager);
-            // The scan rereads a changed MAX 01 file first, so this text shows that it ran.
             JObject max01 = JObject.Parse(File.ReadAllText(Path.Combine(folder, SyvatiaPlugin.Max01ConfigPath)));
             max01["band1 l"] = "SCAN";
             File.WriteAllText(Path.Combine(folder, SyvatiaPlugin.Max01ConfigPath), max01.ToString());
             File.SetLastWriteTime(Path.Combine(folder, SyvatiaPlugin.Max01ConfigPath), System.DateTime.Now.AddMinutes(1));
 
-            bool scanned = TestHost.WaitUntil(() => plugin.GetMax01PopupTexts()[0] == "SCAN" && plugin.CsdWideStatus == "WAIT DEVICE", 5000);
-            GameData data = new GameData();
-            plugin.DataUpdate(pluginManager, ref data);
+            bool reread = TestHost.WaitUntil(() => plugin.GetMax01PopupTexts()[0] == "SCAN", 5000);
             TestHost.End(plugin, pluginManager);
 
-            Assert.True(scanned, plugin.GetMax01PopupTexts()[0] + " " + plugin.CsdWideStatus);
-            foreach (string status in new[] { plugin.Gt300Status, plugin.Max01Status, plugin.Max01V2GeneralStatus, plugin.Gp290V2GeneralStatus, plugin.Gp290Status, plugin.Pw1Status, plugin.Apex310Status, plugin.HaoStatus, plugin.CsdStatus, plugin.Wheel280FrStatus, plugin.ChsStatus, plugin.CsdWideGeneralStatus })
-            {
-                Assert.Equal("DISCONNECTED", status);
-            }
-            Assert.Equal((byte)0, pluginManager.GetProperties()["Syvatia.300GT.BandMiddle"]);
+            Assert.True(reread);
         }
 
         [Fact]

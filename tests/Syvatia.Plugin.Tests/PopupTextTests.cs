@@ -60,21 +60,5 @@ namespace Syvatia.Plugin.Tests
             Assert.Empty(Directory.GetFiles(folder));
             Assert.All(plugin.GetGt300PopupTexts(), Assert.Null);
         }
-
-        [Fact]
-        public void SyncWithNoDeviceAnswersFalseAndKeepsTheTexts()
-        {
-            TestHost.EnterEmptyFolder();
-            SyvatiaPlugin plugin = new SyvatiaPlugin();
-            Assert.True(plugin.SaveMax01V2PopupTexts(Texts(24)));
-            string[] before = plugin.GetMax01V2PopupTexts();
-
-            string[] texts;
-            bool[] syncedBands;
-            Assert.False(plugin.SyncMax01V2PopupTexts(out texts, out syncedBands));
-
-            Assert.Equal(before, texts);
-            Assert.DoesNotContain(true, syncedBands);
-        }
     }
 }

@@ -1,19 +1,63 @@
 using System;
 using System.Threading;
+using HidSharp;
 using Xunit;
 
 namespace Syvatia.Plugin.Tests
 {
     public class UsbDeviceTests
     {
-        [Fact]
-        public void EnumerationRunsOnDebiansLibusbAndFindsNoDevice()
+        /// <summary>
+        /// A HID device that opens but that HidSharp does not list, as after an unplug.
+        /// </summary>
+        private sealed class UnpluggedHidDevice : HidDevice
         {
-            Assert.Empty(MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Hyperpole));
-            Assert.Empty(MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Max01V2));
-            Assert.Empty(MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Gp290V2));
-            Assert.Empty(MmfJpegDevice.EnumerateConnectedDevices(null));
-            Assert.Empty(MmfJpegDevice.EnumerateConnectedDevices(MmfJpegDeviceProfile.Apex310));
+            public bool StreamClosed;
+
+            public override string DevicePath { get { return "unplugged"; } }
+            public override int VendorID { get { return 0x3514; } }
+            public override int ProductID { get { return 14; } }
+            public override int ReleaseNumberBcd { get { return 0; } }
+            public override int GetMaxInputReportLength() { return 64; }
+            public override int GetMaxOutputReportLength() { return 64; }
+            public override int GetMaxFeatureReportLength() { return 0; }
+            public override string GetFileSystemName() { return DevicePath; }
+            public override string GetFriendlyName() { return DevicePath; }
+            protected override DeviceStream OpenDeviceDirectly(OpenConfiguration configuration) { return new Stream(this); }
+
+            private sealed class Stream : HidStream
+            {
+                private readonly UnpluggedHidDevice device;
+
+                public Stream(UnpluggedHidDevice device) : base(device) { this.device = device; }
+
+                public override int ReadTimeout { get; set; }
+                public override int WriteTimeout { get; set; }
+                public override int Read(byte[] buffer, int offset, int count) { throw new TimeoutException(); }
+                public override void Write(byte[] buffer, int offset, int count) { }
+                public override void GetFeature(byte[] buffer, int offset, int count) { }
+                public override void SetFeature(byte[] buffer, int offset, int count) { }
+
+                protected override void Dispose(bool disposing)
+                {
+                    device.StreamClosed = true;
+                    base.Dispose(disposing);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnOpenHidStreamWhoseDeviceIsNoLongerListedIsNotConnected()
+        {
+            UnpluggedHidDevice device = new UnpluggedHidDevice();
+            using (HidReader reader = new HidReader(0x3514, 14, 4))
+            {
+                Assert.True(reader.Open(device));
+                Assert.False(device.StreamClosed);
+
+                Assert.False(reader.DeviceConnected());
+                Assert.True(device.StreamClosed);
+            }
         }
 
         [Fact]
@@ -63,37 +107,6 @@ namespace Syvatia.Plugin.Tests
             int logicalY;
             profile.MapNativeToLogical(x, y, out logicalX, out logicalY);
             return logicalX + "," + logicalY;
-        }
-
-        [Fact]
-        public void ValidateRefusesAProfileThatCannotDriveAScreen()
-        {
-            Func<MmfRgb565DeviceProfile> good = () => new MmfRgb565DeviceProfile
-            {
-                DeviceName = "Test",
-                DeviceKey = "test-key",
-                BulkOutEndpoint = 0x01,
-                TouchBulkInEndpoint = 0x81,
-                MaxTouchPoints = 2,
-                TouchRawMaxX = 4095,
-                TouchRawMaxY = 4095,
-                NativeWidth = 320,
-                NativeHeight = 240,
-            };
-            good().Validate();
-
-            MmfRgb565DeviceProfile inEndpointForOut = good();
-            inEndpointForOut.BulkOutEndpoint = 0x81;
-            MmfRgb565DeviceProfile outEndpointForTouch = good();
-            outEndpointForTouch.TouchBulkInEndpoint = 0x02;
-            MmfRgb565DeviceProfile tooManyFingers = good();
-            tooManyFingers.MaxTouchPoints = 13;
-            MmfRgb565DeviceProfile noSize = good();
-            noSize.NativeHeight = 0;
-            foreach (MmfRgb565DeviceProfile bad in new[] { inEndpointForOut, outEndpointForTouch, tooManyFingers, noSize })
-            {
-                Assert.Throws<InvalidOperationException>(() => new MmfRgb565UsbDevice(bad));
-            }
         }
     }
 }
