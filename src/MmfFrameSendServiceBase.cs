@@ -151,7 +151,7 @@ namespace Syvatia.Plugin
         /// <summary>
         /// True once per slot of GetSendIntervalMs. The slots follow one another, so a pass that
         /// reaches this check up to half an interval before its slot still passes it, and one
-        /// that comes late moves the next slot back by the delay instead of bunching frames.
+        /// that comes late pushes the next slot later by the delay instead of bunching frames.
         /// </summary>
         protected bool CanSendFrameYet()
         {
