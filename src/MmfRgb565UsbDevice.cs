@@ -47,7 +47,8 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// CloseLocked clears this, so the read loop ends whenever the device closes and the next
-        /// Open starts a new reader thread.
+        /// Open starts a new reader thread. A reader that is no longer _readThread ends too, so a
+        /// reopen never leaves the old reader running beside the new one.
         /// </summary>
         private bool _readThreadRunning;
 
@@ -372,7 +373,7 @@ namespace Syvatia.Plugin
         private void TouchReadLoop()
         {
             byte[] buffer = new byte[64];
-            while (_readThreadRunning)
+            while (_readThreadRunning && _readThread == Thread.CurrentThread)
             {
                 try
                 {

@@ -58,7 +58,9 @@ namespace Syvatia.Plugin {
 
                 _showMmfDevicePage = value;
                 OnPropertyChanged("ShowMmfDevicePage");
-                ApplyMmfDeviceEnabled();
+                lock (_syvatiaLinkLock) {
+                    ApplyMmfDeviceEnabled();
+                }
             }
         }
 
@@ -80,8 +82,8 @@ namespace Syvatia.Plugin {
 
         /// <summary>
         /// _hidDataLock only keeps the 30 ms HID read ticks from overlapping. _syvatiaLinkLock
-        /// serializes the 100 ms cooperation tick with device-disconnect callbacks and USB presence
-        /// changes.
+        /// serializes the 100 ms cooperation tick with device-disconnect callbacks, USB presence
+        /// changes, the MMF page switch and the JPEG settings pushed to running services.
         /// </summary>
         private readonly object _hidDataLock = new object();
         private readonly object _syvatiaLinkLock = new object();
@@ -251,7 +253,7 @@ namespace Syvatia.Plugin {
         /// This handle has no writer partner. The scan opens it and reads it only for the
         /// connection status.
         /// </summary>
-        private readonly HidReader _csdReader = new HidReader(1537, 13588, 0x0004);
+        private readonly HidReader _csdReader = new HidReader(13588, 1537, 0x0004);
         private readonly HidReader _wheel280FrReader = new HidReader(13588, 20, 0x0004);
 
         private readonly HidReader _chsReader = new HidReader(13588, 13, 0x0004);
@@ -2185,18 +2187,20 @@ namespace Syvatia.Plugin {
         }
 
         private void ApplyCsdNanoSettingsToActiveServices() {
-            foreach (CsdNanoRuntime runtime in _csdNanoRuntimes.Values) {
-                MmfJpegDisplayService service = runtime.Service;
-                if (service != null) {
-                    ApplyCsdNanoSettings(service);
+            lock (_syvatiaLinkLock) {
+                foreach (CsdNanoRuntime runtime in _csdNanoRuntimes.Values) {
+                    MmfJpegDisplayService service = runtime.Service;
+                    if (service != null) {
+                        ApplyCsdNanoSettings(service);
+                    }
                 }
-            }
 
-            if (_apex310DisplayService != null) {
-                ApplyCsdNanoSettings(_apex310DisplayService);
-            }
-            if (_gt300DisplayService != null) {
-                ApplyCsdNanoSettings(_gt300DisplayService);
+                if (_apex310DisplayService != null) {
+                    ApplyCsdNanoSettings(_apex310DisplayService);
+                }
+                if (_gt300DisplayService != null) {
+                    ApplyCsdNanoSettings(_gt300DisplayService);
+                }
             }
         }
 

@@ -275,8 +275,8 @@ namespace Syvatia.Plugin
         }
 
         /// <summary>
-        /// This works in two passes. First, every CSD Nano slot this plugin last wrote and had
-        /// marked online is set offline. Then each connected device in dev mode is marked online
+        /// This works in two passes. First, every CSD Nano slot this plugin last wrote (or
+        /// registered before anyone switched it) and had marked online is set offline. Then each connected device in dev mode is marked online
         /// again, so only devices missing from the list stay offline. Slots last written by the
         /// other process keep their online flag. Returns false only for a null list or a lock
         /// failure.
@@ -341,6 +341,12 @@ namespace Syvatia.Plugin
                     item->switch_type = SwitchCsdNanoSimhub;
                     item->device_online = 1;
                     item->valid = 1;
+                    // A slot that no one has switched yet counts as this plugin's, so the offline
+                    // pass also covers it.
+                    if (item->writer_id == AppNone)
+                    {
+                        item->writer_id = AppSimhubPlugin;
+                    }
                     RecalculateOwner(state, item, CurrentMilliseconds());
                     changed |= wasOnline != 1;
                     changed |= previousOwner != item->owner;

@@ -34,7 +34,12 @@ namespace Syvatia.Plugin.Tests
             SyvatiaSimhubPluginCooperation reader = new SyvatiaSimhubPluginCooperation();
             Assert.True(plugin.Open());
             Assert.True(reader.Open());
-            Assert.True(plugin.RegisterCsdNanoDevices(new[] { new MmfJpegUsbDevice.ConnectedDeviceInfo { DeviceId = "nano-0042", DeviceName = "CSD Nano" } }));
+            MmfJpegUsbDevice.ConnectedDeviceInfo[] nano = { new MmfJpegUsbDevice.ConnectedDeviceInfo { DeviceId = "nano-0042", DeviceName = "CSD Nano" } };
+            // A device registered and never switched goes offline once it leaves the list.
+            Assert.True(plugin.RegisterCsdNanoDevices(nano));
+            Assert.True(plugin.RegisterCsdNanoDevices(new MmfJpegUsbDevice.ConnectedDeviceInfo[0]));
+            Assert.False(ReadNano(plugin).IsOnline);
+            Assert.True(plugin.RegisterCsdNanoDevices(nano));
 
             SyvatiaSimhubPluginCooperation.CsdNanoSwitchState registered = ReadNano(plugin);
             Assert.True(registered.IsOnline);
