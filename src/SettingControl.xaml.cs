@@ -1440,10 +1440,10 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// Asks PluginUpdateService whether a version newer than Plugin.version exists and updates
-        /// the label to match. Every exception is caught and logged, so the fire-and-forget call in
-        /// init cannot fault unobserved.
+        /// the label to match. Every exception is caught and logged, and false is returned, so the
+        /// fire-and-forget call in init cannot fault unobserved.
         /// </summary>
-        private async Task CheckPluginUpdateAsync()
+        private async Task<bool> CheckPluginUpdateAsync()
         {
             try
             {
@@ -1472,10 +1472,12 @@ namespace Syvatia.Plugin
                         label_update.ToolTip = "Syvatia Plugin is up to date.";
                     }
                 }).Task;
+                return true;
             }
             catch (Exception ex)
             {
                 SimHub.Logging.Current.Error("Syvatia Plugin update check failed: " + ex);
+                return false;
             }
         }
 
@@ -1498,7 +1500,12 @@ namespace Syvatia.Plugin
                 if (availableUpdate == null)
                 {
                     label_update.Text = "Checking update...";
-                    await CheckPluginUpdateAsync();
+                    if (!await CheckPluginUpdateAsync())
+                    {
+                        MessageBox.Show("Update check failed.", "Syvatia Plugin Update", MessageBoxButton.OK, MessageBoxImage.Error);
+                        label_update.Text = "Update check failed";
+                        return;
+                    }
                     if (availableUpdate == null)
                     {
                         MessageBox.Show("Syvatia Plugin is already up to date.", "Syvatia Plugin Update", MessageBoxButton.OK, MessageBoxImage.Information);
