@@ -276,10 +276,10 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// This works in two passes. First, every CSD Nano slot this plugin last wrote (or
-        /// registered before anyone switched it) and had marked online is set offline. Then each connected device in dev mode is marked online
-        /// again, so only devices missing from the list stay offline. Slots last written by the
-        /// other process keep their online flag. Returns false only for a null list or a lock
-        /// failure.
+        /// registered before anyone switched it) and had marked online is set offline. Then each
+        /// connected device in dev mode is marked online again, so only devices missing from the
+        /// list stay offline. Slots last written by the other process keep their online flag.
+        /// Returns false only for a null list or a lock failure.
         /// </summary>
         public unsafe bool RegisterCsdNanoDevices(IReadOnlyList<MmfJpegUsbDevice.ConnectedDeviceInfo> connectedDevices)
         {
