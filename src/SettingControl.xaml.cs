@@ -27,7 +27,7 @@ namespace Syvatia.Plugin
         /// One-second gap between device operations of a wheel. Every wheel uses this span but
         /// keeps its own deadline field, so the wheels do not hold each other off.
         /// </summary>
-        private static readonly TimeSpan Gt300CommunicationCooldown = TimeSpan.FromSeconds(1);
+        private static readonly TimeSpan WheelCommunicationCooldown = TimeSpan.FromSeconds(1);
         /// <summary>
         /// The deadlines start at DateTime.MinValue, so the first sync after load is never held
         /// back.
@@ -108,7 +108,7 @@ namespace Syvatia.Plugin
                     // and seeded through the 300 GT normalizer.
                     var textBox = new TextBox
                     {
-                        Text = SyvatiaPlugin.NormalizeGt300PopupText(texts[(row - 1) * 2 + column - 1]),
+                        Text = SyvatiaPlugin.NormalizeFourCharPopupText(texts[(row - 1) * 2 + column - 1]),
                         Width = 100,
                         Height = 30,
                         MaxLength = 4,
@@ -119,8 +119,8 @@ namespace Syvatia.Plugin
                     };
                     // Both handlers are needed, because the keyboard filter never sees pasted
                     // text.
-                    textBox.PreviewTextInput += Gt300TextBox_PreviewTextInput;
-                    DataObject.AddPastingHandler(textBox, Gt300TextBox_Pasting);
+                    textBox.PreviewTextInput += BandTextBox_PreviewTextInput;
+                    DataObject.AddPastingHandler(textBox, BandTextBox_Pasting);
                     Grid.SetRow(textBox, row);
                     Grid.SetColumn(textBox, column);
                     wheel280Fr_grid.Children.Add(textBox);
@@ -143,7 +143,7 @@ namespace Syvatia.Plugin
             }
             // The cooldown is armed before the busy flag and before any device work. A failed sync
             // therefore still holds off the next attempt.
-            _wheel280FrCooldownUntilUtc = DateTime.UtcNow + Gt300CommunicationCooldown;
+            _wheel280FrCooldownUntilUtc = DateTime.UtcNow + WheelCommunicationCooldown;
             SetWheel280FrOperationBusy(true, "Syncing...");
             try
             {
@@ -354,7 +354,7 @@ namespace Syvatia.Plugin
         {
             TextBox textBox = new TextBox
             {
-                Text = SyvatiaPlugin.NormalizeGt300PopupText(text),
+                Text = SyvatiaPlugin.NormalizeFourCharPopupText(text),
                 Width = 100,
                 Height = 30,
                 MaxLength = 4,
@@ -363,8 +363,8 @@ namespace Syvatia.Plugin
                 VerticalContentAlignment = VerticalAlignment.Center,
                 CharacterCasing = CharacterCasing.Upper
             };
-            textBox.PreviewTextInput += Gt300TextBox_PreviewTextInput;
-            DataObject.AddPastingHandler(textBox, Gt300TextBox_Pasting);
+            textBox.PreviewTextInput += BandTextBox_PreviewTextInput;
+            DataObject.AddPastingHandler(textBox, BandTextBox_Pasting);
             Grid.SetRow(textBox, row);
             Grid.SetColumn(textBox, column);
             gt300_grid.Children.Add(textBox);
@@ -375,7 +375,7 @@ namespace Syvatia.Plugin
         /// and the result must fit in MaxLength. CharacterCasing.Upper then turns lowercase into
         /// capitals.
         /// </summary>
-        private void Gt300TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void BandTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             var textBox = sender as TextBox;
             if (textBox == null)
@@ -399,7 +399,7 @@ namespace Syvatia.Plugin
         /// Paste does not raise PreviewTextInput, so this handler applies the same length and
         /// character rules to clipboard text. Without it a paste would bypass the keyboard filter.
         /// </summary>
-        private void Gt300TextBox_Pasting(object sender, DataObjectPastingEventArgs e)
+        private void BandTextBox_Pasting(object sender, DataObjectPastingEventArgs e)
         {
             var textBox = sender as TextBox;
             // Data with no Unicode text, such as images or files, cancels the paste outright.
@@ -478,7 +478,7 @@ namespace Syvatia.Plugin
         {
             TextBox textBox = new TextBox
             {
-                Text = SyvatiaPlugin.NormalizeGt300PopupText(text),
+                Text = SyvatiaPlugin.NormalizeFourCharPopupText(text),
                 Width = 100,
                 Height = 30,
                 MaxLength = 4,
@@ -487,8 +487,8 @@ namespace Syvatia.Plugin
                 VerticalContentAlignment = VerticalAlignment.Center,
                 CharacterCasing = CharacterCasing.Upper
             };
-            textBox.PreviewTextInput += Gt300TextBox_PreviewTextInput;
-            DataObject.AddPastingHandler(textBox, Gt300TextBox_Pasting);
+            textBox.PreviewTextInput += BandTextBox_PreviewTextInput;
+            DataObject.AddPastingHandler(textBox, BandTextBox_Pasting);
             Grid.SetRow(textBox, row);
             Grid.SetColumn(textBox, column);
             apex310_grid.Children.Add(textBox);
@@ -564,8 +564,8 @@ namespace Syvatia.Plugin
                 VerticalContentAlignment = VerticalAlignment.Center,
                 CharacterCasing = CharacterCasing.Upper
             };
-            textBox.PreviewTextInput += Gt300TextBox_PreviewTextInput;
-            DataObject.AddPastingHandler(textBox, Gt300TextBox_Pasting);
+            textBox.PreviewTextInput += BandTextBox_PreviewTextInput;
+            DataObject.AddPastingHandler(textBox, BandTextBox_Pasting);
             Grid.SetRow(textBox, row);
             Grid.SetColumn(textBox, column);
             gp290v2_grid.Children.Add(textBox);
@@ -641,8 +641,8 @@ namespace Syvatia.Plugin
                 VerticalContentAlignment = VerticalAlignment.Center,
                 CharacterCasing = CharacterCasing.Upper
             };
-            textBox.PreviewTextInput += Gt300TextBox_PreviewTextInput;
-            DataObject.AddPastingHandler(textBox, Gt300TextBox_Pasting);
+            textBox.PreviewTextInput += BandTextBox_PreviewTextInput;
+            DataObject.AddPastingHandler(textBox, BandTextBox_Pasting);
             Grid.SetRow(textBox, row);
             Grid.SetColumn(textBox, column);
             max01v2_grid.Children.Add(textBox);
@@ -669,7 +669,7 @@ namespace Syvatia.Plugin
 
             // Armed before the work starts, so the one-second window runs from the click even if
             // the sync throws.
-            max01CommunicationCooldownUntilUtc = now + Gt300CommunicationCooldown;
+            max01CommunicationCooldownUntilUtc = now + WheelCommunicationCooldown;
             SetMax01OperationBusy(true, "Syncing...");
             try
             {
@@ -795,7 +795,7 @@ namespace Syvatia.Plugin
                 return;
             }
 
-            max01V2CommunicationCooldownUntilUtc = now + Gt300CommunicationCooldown;
+            max01V2CommunicationCooldownUntilUtc = now + WheelCommunicationCooldown;
             SetMax01V2OperationBusy(true, "Syncing...");
             try
             {
@@ -985,7 +985,7 @@ namespace Syvatia.Plugin
 
             // The cooldown counts from the start of the operation, not its end, so a sync that
             // fails quickly still blocks a retry for a second.
-            gt300CommunicationCooldownUntilUtc = now + Gt300CommunicationCooldown;
+            gt300CommunicationCooldownUntilUtc = now + WheelCommunicationCooldown;
             return true;
         }
 
@@ -1066,7 +1066,7 @@ namespace Syvatia.Plugin
                 return false;
             }
 
-            apex310CommunicationCooldownUntilUtc = now + Gt300CommunicationCooldown;
+            apex310CommunicationCooldownUntilUtc = now + WheelCommunicationCooldown;
             return true;
         }
 
@@ -1202,7 +1202,7 @@ namespace Syvatia.Plugin
                 return false;
             }
 
-            gp290v2CommunicationCooldownUntilUtc = now + Gt300CommunicationCooldown;
+            gp290v2CommunicationCooldownUntilUtc = now + WheelCommunicationCooldown;
             return true;
         }
 

@@ -2874,9 +2874,9 @@ namespace Syvatia.Plugin {
 
             string[] fields = Encoding.ASCII.GetString(hidData).Split(new[] { ',' });
             return fields.Length == 3
-                && CleanGt300HidField(fields[0]).TrimStart('$').Equals("bandsw_mode_get", StringComparison.OrdinalIgnoreCase)
-                && CleanGt300HidField(fields[1]).Equals("2", StringComparison.Ordinal)
-                && CleanGt300HidField(fields[2]).Equals("2", StringComparison.Ordinal);
+                && CleanHidField(fields[0]).TrimStart('$').Equals("bandsw_mode_get", StringComparison.OrdinalIgnoreCase)
+                && CleanHidField(fields[1]).Equals("2", StringComparison.Ordinal)
+                && CleanHidField(fields[2]).Equals("2", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -3033,7 +3033,7 @@ namespace Syvatia.Plugin {
                     // relies on the drain above.
                     if (!TryParseMax01PopupResponse(response, out left, out right)) {
                         allSynced = false;
-                        string receivedResponse = response == null ? "" : CleanGt300HidField(Encoding.ASCII.GetString(response));
+                        string receivedResponse = response == null ? "" : CleanHidField(Encoding.ASCII.GetString(response));
                         Logging.Current.Error("Syvatia Plugin MAX01 sync response failed for band " + band.ToString("D2") + ", response: '" + receivedResponse + "'");
                         continue;
                     }
@@ -3214,7 +3214,7 @@ namespace Syvatia.Plugin {
                         string right;
                         if (!TryParseMax01PopupResponse(response, out left, out right)) {
                             allSynced = false;
-                            string receivedResponse = response == null ? "" : CleanGt300HidField(Encoding.ASCII.GetString(response));
+                            string receivedResponse = response == null ? "" : CleanHidField(Encoding.ASCII.GetString(response));
                             Logging.Current.Error("Syvatia Plugin MAX 01R sync response failed for band " + band.ToString("D2") + ", response: '" + receivedResponse + "'");
                             continue;
                         }
@@ -3252,8 +3252,8 @@ namespace Syvatia.Plugin {
                 JObject json = new JObject();
                 lock (_dataLock) {
                     for (int band = 1; band <= 12; band++) {
-                        string left = NormalizeGt300PopupText(texts[(band - 1) * 2]);
-                        string right = NormalizeGt300PopupText(texts[(band - 1) * 2 + 1]);
+                        string left = NormalizeFourCharPopupText(texts[(band - 1) * 2]);
+                        string right = NormalizeFourCharPopupText(texts[(band - 1) * 2 + 1]);
                         _gt300Popup[(band - 1) * 2] = left;
                         _gt300Popup[(band - 1) * 2 + 1] = right;
                         _gt300PopupValid[band - 1] = true;
@@ -3280,8 +3280,8 @@ namespace Syvatia.Plugin {
                 JObject json = JObject.Parse(File.ReadAllText(Gt300ConfigPath));
                 lock (_dataLock) {
                     for (int band = 1; band <= 12; band++) {
-                        _gt300Popup[(band - 1) * 2] = NormalizeGt300PopupText((string)json["band" + band + " l"]);
-                        _gt300Popup[(band - 1) * 2 + 1] = NormalizeGt300PopupText((string)json["band" + band + " r"]);
+                        _gt300Popup[(band - 1) * 2] = NormalizeFourCharPopupText((string)json["band" + band + " l"]);
+                        _gt300Popup[(band - 1) * 2 + 1] = NormalizeFourCharPopupText((string)json["band" + band + " r"]);
                         _gt300PopupValid[band - 1] = true;
                     }
                 }
@@ -3349,7 +3349,7 @@ namespace Syvatia.Plugin {
                         string right;
                         // The reply must echo the requested band. A late reply for another band is
                         // rejected rather than stored in the wrong slot.
-                        if (!TryParseGt300PopupResponse(band, response, out left, out right)) {
+                        if (!TryParseBandPopupResponse(band, response, out left, out right)) {
                             allSynced = false;
                             LogGt300SyncResponseFailure(band, response);
                             continue;
@@ -3392,8 +3392,8 @@ namespace Syvatia.Plugin {
                     }
 
                     for (int band = 1; band <= 12; band++) {
-                        string left = NormalizeGt300PopupText(texts[(band - 1) * 2]);
-                        string right = NormalizeGt300PopupText(texts[(band - 1) * 2 + 1]);
+                        string left = NormalizeFourCharPopupText(texts[(band - 1) * 2]);
+                        string right = NormalizeFourCharPopupText(texts[(band - 1) * 2 + 1]);
                         string command = "$bandsw_char,2," + band.ToString("D2") + "," + left + "," + right;
                         byte[] request = Encoding.ASCII.GetBytes(command);
                         if (!_gt300Writer.WriteOutputReport(2, request, 100)) {
@@ -3436,8 +3436,8 @@ namespace Syvatia.Plugin {
                 JObject json = new JObject();
                 lock (_dataLock) {
                     for (int band = 1; band <= 12; band++) {
-                        string left = NormalizeGt300PopupText(texts[(band - 1) * 2]);
-                        string right = NormalizeGt300PopupText(texts[(band - 1) * 2 + 1]);
+                        string left = NormalizeFourCharPopupText(texts[(band - 1) * 2]);
+                        string right = NormalizeFourCharPopupText(texts[(band - 1) * 2 + 1]);
                         _apex310Popup[(band - 1) * 2] = left;
                         _apex310Popup[(band - 1) * 2 + 1] = right;
                         _apex310PopupValid[band - 1] = true;
@@ -3464,8 +3464,8 @@ namespace Syvatia.Plugin {
                 JObject json = JObject.Parse(File.ReadAllText(Apex310ConfigPath));
                 lock (_dataLock) {
                     for (int band = 1; band <= 12; band++) {
-                        _apex310Popup[(band - 1) * 2] = NormalizeGt300PopupText((string)json["band" + band + " l"]);
-                        _apex310Popup[(band - 1) * 2 + 1] = NormalizeGt300PopupText((string)json["band" + band + " r"]);
+                        _apex310Popup[(band - 1) * 2] = NormalizeFourCharPopupText((string)json["band" + band + " l"]);
+                        _apex310Popup[(band - 1) * 2 + 1] = NormalizeFourCharPopupText((string)json["band" + band + " r"]);
                         _apex310PopupValid[band - 1] = true;
                     }
                 }
@@ -3503,7 +3503,7 @@ namespace Syvatia.Plugin {
                         byte[] response = _apex310Writer.ReadReport(100);
                         string left;
                         string right;
-                        if (!TryParseGt300PopupResponse(band, response, out left, out right)) {
+                        if (!TryParseBandPopupResponse(band, response, out left, out right)) {
                             allSynced = false;
                             LogApex310SyncResponseFailure(band, response);
                             continue;
@@ -3554,7 +3554,7 @@ namespace Syvatia.Plugin {
         }
 
         private static void LogApex310SyncResponseFailure(int band, byte[] hidData) {
-            string receivedResponse = hidData == null ? "" : CleanGt300HidField(Encoding.ASCII.GetString(hidData));
+            string receivedResponse = hidData == null ? "" : CleanHidField(Encoding.ASCII.GetString(hidData));
             Logging.Current.Error("Syvatia Plugin 310 APEX sync response failed for band " + band.ToString("D2") + ", response: '" + receivedResponse + "'");
         }
 
@@ -3641,7 +3641,7 @@ namespace Syvatia.Plugin {
                         string right;
                         // Passing false keeps full-length texts for this wheel, matching
                         // SaveGp290V2PopupTexts.
-                        if (!TryParseGt300PopupResponse(band, response, out left, out right, false)) {
+                        if (!TryParseBandPopupResponse(band, response, out left, out right, false)) {
                             allSynced = false;
                             LogGp290V2SyncResponseFailure(band, response);
                             continue;
@@ -3692,14 +3692,14 @@ namespace Syvatia.Plugin {
         }
 
         private static void LogGp290V2SyncResponseFailure(int band, byte[] hidData) {
-            string receivedResponse = hidData == null ? "" : CleanGt300HidField(Encoding.ASCII.GetString(hidData));
+            string receivedResponse = hidData == null ? "" : CleanHidField(Encoding.ASCII.GetString(hidData));
             Logging.Current.Error("Syvatia Plugin 290 GPX sync response failed for band " + band.ToString("D2") + ", response: '" + receivedResponse + "'");
         }
 
         /// <summary>
         /// Example: "rpm-1x" becomes "RPM1X" and then "RPM1".
         /// </summary>
-        internal static string NormalizeGt300PopupText(string value) {
+        internal static string NormalizeFourCharPopupText(string value) {
             string normalized = NormalizeRotaryPopupText(value);
             return normalized.Length > 4 ? normalized.Substring(0, 4) : normalized;
         }
@@ -3724,13 +3724,13 @@ namespace Syvatia.Plugin {
 
             string[] fields = Encoding.ASCII.GetString(hidData).Split(new[] { ',' }, StringSplitOptions.None);
             if (fields.Length != 4
-                || !CleanGt300HidField(fields[0]).TrimStart('$').Equals("bandsw_charget", StringComparison.OrdinalIgnoreCase)
-                || !CleanGt300HidField(fields[1]).Equals("2", StringComparison.Ordinal)) {
+                || !CleanHidField(fields[0]).TrimStart('$').Equals("bandsw_charget", StringComparison.OrdinalIgnoreCase)
+                || !CleanHidField(fields[1]).Equals("2", StringComparison.Ordinal)) {
                 return false;
             }
 
-            left = NormalizeRotaryPopupText(CleanGt300HidField(fields[2]));
-            right = NormalizeRotaryPopupText(CleanGt300HidField(fields[3]));
+            left = NormalizeRotaryPopupText(CleanHidField(fields[2]));
+            right = NormalizeRotaryPopupText(CleanHidField(fields[3]));
             return true;
         }
 
@@ -3738,7 +3738,7 @@ namespace Syvatia.Plugin {
         /// Expects at least five fields: the command name, 2, the band number, left and right. Any
         /// extra fields are ignored.
         /// </summary>
-        private static bool TryParseGt300PopupResponse(int expectedBand, byte[] hidData, out string left, out string right, bool limitTextLength = true) {
+        private static bool TryParseBandPopupResponse(int expectedBand, byte[] hidData, out string left, out string right, bool limitTextLength = true) {
             left = "";
             right = "";
             if (hidData == null || hidData.Length == 0) {
@@ -3747,21 +3747,21 @@ namespace Syvatia.Plugin {
 
             string[] fields = Encoding.ASCII.GetString(hidData).Split(new[] { ',' }, StringSplitOptions.None);
             if (fields.Length < 5
-                || !CleanGt300HidField(fields[0]).TrimStart('$').Equals("bandsw_charget", StringComparison.OrdinalIgnoreCase)
-                || !CleanGt300HidField(fields[1]).Equals("2", StringComparison.Ordinal)) {
+                || !CleanHidField(fields[0]).TrimStart('$').Equals("bandsw_charget", StringComparison.OrdinalIgnoreCase)
+                || !CleanHidField(fields[1]).Equals("2", StringComparison.Ordinal)) {
                 return false;
             }
 
             int band;
-            if (!int.TryParse(CleanGt300HidField(fields[2]), out band) || band != expectedBand) {
+            if (!int.TryParse(CleanHidField(fields[2]), out band) || band != expectedBand) {
                 return false;
             }
 
-            left = NormalizeRotaryPopupText(CleanGt300HidField(fields[3]));
-            right = NormalizeRotaryPopupText(CleanGt300HidField(fields[4]));
+            left = NormalizeRotaryPopupText(CleanHidField(fields[3]));
+            right = NormalizeRotaryPopupText(CleanHidField(fields[4]));
             if (limitTextLength) {
-                left = NormalizeGt300PopupText(left);
-                right = NormalizeGt300PopupText(right);
+                left = NormalizeFourCharPopupText(left);
+                right = NormalizeFourCharPopupText(right);
             }
             return true;
         }
@@ -3770,7 +3770,7 @@ namespace Syvatia.Plugin {
         /// Removes everything outside printable ASCII, such as zero bytes in a fixed-size report,
         /// and then trims.
         /// </summary>
-        private static string CleanGt300HidField(string value) {
+        private static string CleanHidField(string value) {
             return Regex.Replace(value ?? "", @"[^\u0020-\u007E]", "").Trim();
         }
 
@@ -3779,7 +3779,7 @@ namespace Syvatia.Plugin {
         }
 
         private static void LogGt300SyncResponseFailure(int band, byte[] hidData) {
-            string receivedResponse = hidData == null ? "" : CleanGt300HidField(Encoding.ASCII.GetString(hidData));
+            string receivedResponse = hidData == null ? "" : CleanHidField(Encoding.ASCII.GetString(hidData));
             Logging.Current.Error("Syvatia Plugin 300GT sync response failed for band " + band.ToString("D2") + ", response: '" + receivedResponse + "'");
         }
 

@@ -161,8 +161,8 @@ namespace Syvatia.Plugin {
                 string[] normalized = new string[texts.Length];
                 JObject json = new JObject();
                 for (int band = 1; band <= Wheel280FrMiddleBandCount; band++) {
-                    normalized[(band - 1) * 2] = NormalizeGt300PopupText(texts[(band - 1) * 2]);
-                    normalized[(band - 1) * 2 + 1] = NormalizeGt300PopupText(texts[(band - 1) * 2 + 1]);
+                    normalized[(band - 1) * 2] = NormalizeFourCharPopupText(texts[(band - 1) * 2]);
+                    normalized[(band - 1) * 2 + 1] = NormalizeFourCharPopupText(texts[(band - 1) * 2 + 1]);
                     json["band" + band + " l"] = normalized[(band - 1) * 2];
                     json["band" + band + " r"] = normalized[(band - 1) * 2 + 1];
                 }
@@ -189,8 +189,8 @@ namespace Syvatia.Plugin {
                 JObject json = JObject.Parse(File.ReadAllText(path));
                 lock (_dataLock) {
                     for (int band = 1; band <= Wheel280FrMiddleBandCount; band++) {
-                        _wheel280FrPopup[(band - 1) * 2] = NormalizeGt300PopupText((string)json["band" + band + " l"]);
-                        _wheel280FrPopup[(band - 1) * 2 + 1] = NormalizeGt300PopupText((string)json["band" + band + " r"]);
+                        _wheel280FrPopup[(band - 1) * 2] = NormalizeFourCharPopupText((string)json["band" + band + " l"]);
+                        _wheel280FrPopup[(band - 1) * 2 + 1] = NormalizeFourCharPopupText((string)json["band" + band + " r"]);
                         _wheel280FrPopupValid[band - 1] = true;
                     }
                 }
@@ -222,7 +222,7 @@ namespace Syvatia.Plugin {
                         }
                         byte[] response = _wheel280FrWriter.ReadReport(100);
                         string left, right;
-                        if (!TryParseGt300PopupResponse(band, response, out left, out right, true)) {
+                        if (!TryParseBandPopupResponse(band, response, out left, out right, true)) {
                             all = false;
                             Logging.Current.Error("Syvatia Plugin 280 FR sync failed for band " + band);
                             continue;
