@@ -1120,7 +1120,7 @@ namespace Syvatia.Plugin {
                 // CSD Wide is driven directly over USB and runs even when shared memory is not
                 // open. Every other display device needs the cooperation.
                 HandleCsdWideDirect(DateTime.UtcNow);
-                HandleCsdNanoCooperation();
+                HandleSyvatiaLinkCooperation();
             } catch (Exception ex) {
                 Logging.Current.Error("Syvatia SimHub cooperation timer failed: " + ex);
             } finally {
@@ -1132,7 +1132,7 @@ namespace Syvatia.Plugin {
         /// IsStopping is rechecked after each step that may block on USB or shared memory, because
         /// End can run on another thread in the meantime.
         /// </summary>
-        private void HandleCsdNanoCooperation() {
+        private void HandleSyvatiaLinkCooperation() {
             if (IsStopping) {
                 return;
             }
@@ -1156,7 +1156,7 @@ namespace Syvatia.Plugin {
                 return;
             }
 
-            IReadOnlyList<SyvatiaSimhubPluginCooperation.CsdNanoSwitchState> switches = cooperation.ReadCsdNanoSwitches();
+            IReadOnlyList<SyvatiaSimhubPluginCooperation.SwitchState> switches = cooperation.ReadCsdNanoSwitches();
             if (IsStopping) {
                 return;
             }
@@ -1178,14 +1178,14 @@ namespace Syvatia.Plugin {
             // Syncing first releases the runtimes of vanished devices before the loop acquires any
             // device.
             SyncCsdNanoDevicesFromSwitches(switches);
-            foreach (SyvatiaSimhubPluginCooperation.CsdNanoSwitchState switchState in switches) {
+            foreach (SyvatiaSimhubPluginCooperation.SwitchState switchState in switches) {
                 if (IsStopping) {
                     return;
                 }
 
                 // The value is copied because a foreach iteration variable cannot be passed by ref
                 // to RestoreCsdNanoDeviceState.
-                SyvatiaSimhubPluginCooperation.CsdNanoSwitchState stateCopy = switchState;
+                SyvatiaSimhubPluginCooperation.SwitchState stateCopy = switchState;
                 if (stateCopy.IsOnline && !string.IsNullOrWhiteSpace(stateCopy.DeviceId)) {
                     CsdNanoRuntime runtime = GetOrCreateCsdNanoRuntime(stateCopy);
                     // A device is not acquired until its saved enabled flag is confirmed in shared
@@ -1235,7 +1235,7 @@ namespace Syvatia.Plugin {
                 cooperation.RegisterHyperpoleDevice(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState state;
+            SyvatiaSimhubPluginCooperation.SwitchState state;
             if (!cooperation.TryReadHyperpoleSwitch(out state)) {
                 ReleaseHyperpoleDisplayService();
                 HyperPoleStatus = "WAIT DEVICE";
@@ -1353,7 +1353,7 @@ namespace Syvatia.Plugin {
                 cooperation.RegisterMax01V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState state;
+            SyvatiaSimhubPluginCooperation.SwitchState state;
             if (!cooperation.TryReadMax01V2Switch(out state)) {
                 ReleaseMax01V2DisplayService();
                 Max01V2Status = "WAIT DEVICE";
@@ -1452,7 +1452,7 @@ namespace Syvatia.Plugin {
                 cooperation.RegisterGp290V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState state;
+            SyvatiaSimhubPluginCooperation.SwitchState state;
             if (!cooperation.TryReadGp290V2Switch(out state)) {
                 ReleaseGp290V2DisplayService();
                 Gp290V2Status = "WAIT DEVICE";
@@ -1561,7 +1561,7 @@ namespace Syvatia.Plugin {
                 }
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState state;
+            SyvatiaSimhubPluginCooperation.SwitchState state;
             if (!cooperation.TryReadApex310Switch(out state)) {
                 ReleaseApex310DisplayService();
                 Apex310MmfStatus = "WAIT DEVICE";
@@ -1645,7 +1645,7 @@ namespace Syvatia.Plugin {
                 }
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState state;
+            SyvatiaSimhubPluginCooperation.SwitchState state;
             if (!cooperation.TryReadGt300Switch(out state)) {
                 ReleaseGt300DisplayService();
                 Gt300MmfStatus = "WAIT DEVICE";
@@ -1940,7 +1940,7 @@ namespace Syvatia.Plugin {
             // moved while the USB open was blocking. Streaming must not start on a device that
             // SimHub no longer owns.
             cooperation.UpdateSimhubHeartbeat();
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState postOpenState;
+            SyvatiaSimhubPluginCooperation.SwitchState postOpenState;
             bool postOpenRead = cooperation.TryReadCsdNanoSwitch(runtime.DeviceId, out postOpenState);
             if (!postOpenRead || !postOpenState.IsOwnedBySimhub || !postOpenState.IsEnabled || !postOpenState.IsOnline) {
                 Logging.Current.Info("CSD Nano connection discarded after USB open, deviceId=" + runtime.DeviceId
@@ -2079,9 +2079,9 @@ namespace Syvatia.Plugin {
             cooperation.RegisterCsdNanoDevices(connectedDevices);
         }
 
-        private void SyncCsdNanoDevicesFromSwitches(IReadOnlyList<SyvatiaSimhubPluginCooperation.CsdNanoSwitchState> switches) {
+        private void SyncCsdNanoDevicesFromSwitches(IReadOnlyList<SyvatiaSimhubPluginCooperation.SwitchState> switches) {
             HashSet<string> activeDeviceIds = new HashSet<string>(StringComparer.Ordinal);
-            foreach (SyvatiaSimhubPluginCooperation.CsdNanoSwitchState switchState in switches) {
+            foreach (SyvatiaSimhubPluginCooperation.SwitchState switchState in switches) {
                 if (switchState.IsOnline && !string.IsNullOrWhiteSpace(switchState.DeviceId)) {
                     string normalizedDeviceId = SyvatiaSimhubPluginCooperation.NormalizeDeviceId(switchState.DeviceId);
                     activeDeviceIds.Add(normalizedDeviceId);
@@ -2111,7 +2111,7 @@ namespace Syvatia.Plugin {
             }
         }
 
-        private CsdNanoRuntime GetOrCreateCsdNanoRuntime(SyvatiaSimhubPluginCooperation.CsdNanoSwitchState switchState) {
+        private CsdNanoRuntime GetOrCreateCsdNanoRuntime(SyvatiaSimhubPluginCooperation.SwitchState switchState) {
             string normalizedDeviceId = SyvatiaSimhubPluginCooperation.NormalizeDeviceId(switchState.DeviceId);
             CsdNanoRuntime runtime;
             if (_csdNanoRuntimes.TryGetValue(normalizedDeviceId, out runtime)) {
@@ -2140,7 +2140,7 @@ namespace Syvatia.Plugin {
         /// that the IsEnabled change came from shared memory, so it is not written back as a user
         /// toggle.
         /// </summary>
-        private void SyncCsdNanoDeviceItem(CsdNanoRuntime runtime, SyvatiaSimhubPluginCooperation.CsdNanoSwitchState switchState) {
+        private void SyncCsdNanoDeviceItem(CsdNanoRuntime runtime, SyvatiaSimhubPluginCooperation.SwitchState switchState) {
             RunOnUiThread(delegate {
                 _syncingCsdNanoDeviceItems = true;
                 try {
@@ -2297,7 +2297,7 @@ namespace Syvatia.Plugin {
         /// read-back, or a flag changed from the view during the write; the caller then retries
         /// next tick.
         /// </summary>
-        private bool RestoreCsdNanoDeviceState(SyvatiaSimhubPluginCooperation cooperation, ref SyvatiaSimhubPluginCooperation.CsdNanoSwitchState switchState) {
+        private bool RestoreCsdNanoDeviceState(SyvatiaSimhubPluginCooperation cooperation, ref SyvatiaSimhubPluginCooperation.SwitchState switchState) {
             string normalizedDeviceId = SyvatiaSimhubPluginCooperation.NormalizeDeviceId(switchState.DeviceId);
             if (string.IsNullOrWhiteSpace(normalizedDeviceId)) {
                 return false;
@@ -2334,7 +2334,7 @@ namespace Syvatia.Plugin {
                 return false;
             }
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState stateReadBack;
+            SyvatiaSimhubPluginCooperation.SwitchState stateReadBack;
             if (!cooperation.TryReadCsdNanoSwitch(switchState.DeviceId, out stateReadBack)) {
                 return false;
             }
@@ -3968,7 +3968,7 @@ namespace Syvatia.Plugin {
             public string DisplayName;
             public CsdNanoDeviceItem ViewModel;
             public MmfJpegDisplayService Service;
-            public SyvatiaSimhubPluginCooperation.CsdNanoSwitchState LastSwitchState;
+            public SyvatiaSimhubPluginCooperation.SwitchState LastSwitchState;
             public Action DisconnectedHandler;
             public DateTime NextOpenAttemptUtc;
             public int ServiceGeneration;

@@ -26,9 +26,9 @@ namespace Syvatia.Plugin
             return -1;
         }
 
-        private static unsafe CsdNanoSwitchState ReadSwitch(int index, SwitchItem* item)
+        private static unsafe SwitchState ReadSwitch(int index, SwitchItem* item)
         {
-            return new CsdNanoSwitchState
+            return new SwitchState
             {
                 Index = index,
                 UiState = item->ui_state,

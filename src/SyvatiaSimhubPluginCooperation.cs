@@ -258,8 +258,7 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// This must run more often than every 1500 ms; otherwise RecalculateOwner treats the
-        /// plugin as gone and ownership moves away. Despite its name, RecalculateCsdNanoOwners
-        /// covers every managed device type, not only CSD Nano.
+        /// plugin as gone and ownership moves away.
         /// </summary>
         public unsafe void UpdateSimhubHeartbeat()
         {
@@ -267,7 +266,7 @@ namespace Syvatia.Plugin
             {
                 state->simhub_plugin.alive = 1;
                 state->simhub_plugin.heartbeat_ms = CurrentMilliseconds();
-                RecalculateCsdNanoOwners(state);
+                RecalculateManagedOwners(state);
                 // Keep the plugin lifetime readable without waking SyvatiaLink's
                 // switch-changed event every timer tick.
                 return true;
@@ -362,9 +361,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe IReadOnlyList<CsdNanoSwitchState> ReadCsdNanoSwitches()
+        public unsafe IReadOnlyList<SwitchState> ReadCsdNanoSwitches()
         {
-            List<CsdNanoSwitchState> switches = new List<CsdNanoSwitchState>();
+            List<SwitchState> switches = new List<SwitchState>();
             // Reading also rewrites owner in shared memory, since every read recalculates it
             // before copying.
             WithLock((SharedState* state) =>
@@ -459,9 +458,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadCsdNanoSwitch(string deviceId, out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadCsdNanoSwitch(string deviceId, out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 int index = FindCsdNanoSwitchIndex(state, deviceId);
@@ -528,9 +527,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadApex310Switch(out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadApex310Switch(out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 SwitchItem* item = FindApex310Switch(state);
@@ -629,9 +628,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadHyperpoleSwitch(out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadHyperpoleSwitch(out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 SwitchItem* item = FindHyperpoleSwitch(state);
@@ -728,9 +727,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadMax01V2Switch(out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadMax01V2Switch(out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 SwitchItem* item = FindMax01V2Switch(state);
@@ -827,9 +826,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadGp290V2Switch(out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadGp290V2Switch(out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 SwitchItem* item = FindGp290V2Switch(state);
@@ -926,9 +925,9 @@ namespace Syvatia.Plugin
             });
         }
 
-        public unsafe bool TryReadGt300Switch(out CsdNanoSwitchState switchState)
+        public unsafe bool TryReadGt300Switch(out SwitchState switchState)
         {
-            CsdNanoSwitchState result = default(CsdNanoSwitchState);
+            SwitchState result = default(SwitchState);
             bool found = WithLock((SharedState* state) =>
             {
                 SwitchItem* item = FindGt300Switch(state);
@@ -1097,7 +1096,7 @@ namespace Syvatia.Plugin
             state->global_seq = 0;
         }
 
-        private static unsafe void RecalculateCsdNanoOwners(SharedState* state)
+        private static unsafe void RecalculateManagedOwners(SharedState* state)
         {
             long now = CurrentMilliseconds();
             SwitchItem* items = GetSwitches(state);
@@ -1363,7 +1362,7 @@ namespace Syvatia.Plugin
         /// A snapshot copied out of shared memory. Index is -1 for single-slot device types, and
         /// IsEnabled treats any nonzero UiState as on.
         /// </summary>
-        public struct CsdNanoSwitchState
+        public struct SwitchState
         {
             public int Index;
             public int UiState;
@@ -1467,7 +1466,7 @@ namespace Syvatia.Plugin
                     {
                         state->simhub_plugin.alive = 0;
                         state->simhub_plugin.heartbeat_ms = 0;
-                        RecalculateCsdNanoOwners(state);
+                        RecalculateManagedOwners(state);
                         NotifyChanged();
                         return true;
                     });

@@ -21,7 +21,7 @@ namespace Syvatia.Plugin.Tests
             }
         }
 
-        private static SyvatiaSimhubPluginCooperation.CsdNanoSwitchState ReadNano(SyvatiaSimhubPluginCooperation cooperation)
+        private static SyvatiaSimhubPluginCooperation.SwitchState ReadNano(SyvatiaSimhubPluginCooperation cooperation)
         {
             return cooperation.ReadCsdNanoSwitches().Single(item => item.DeviceId == "nano-0042");
         }
@@ -41,7 +41,7 @@ namespace Syvatia.Plugin.Tests
             Assert.False(ReadNano(plugin).IsOnline);
             Assert.True(plugin.RegisterCsdNanoDevices(nano));
 
-            SyvatiaSimhubPluginCooperation.CsdNanoSwitchState registered = ReadNano(plugin);
+            SyvatiaSimhubPluginCooperation.SwitchState registered = ReadNano(plugin);
             Assert.True(registered.IsOnline);
             Assert.False(registered.IsEnabled);
             Assert.Equal("CSD Nano", registered.DeviceName);
