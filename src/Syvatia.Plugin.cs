@@ -268,7 +268,7 @@ namespace Syvatia.Plugin {
         /// high nibble of byte 45, and index 3 the high nibble of byte 44. UpdateMax01Data reads
         /// only indexes 1 and 2.
         /// </summary>
-        private int[] _max01BandIndex = new int[4];
+        private int[] _max01Bands = new int[4];
         private readonly object _max01CommandLock = new object();
         private readonly object _gt300CommandLock = new object();
         private readonly string[] _gt300Popup = new string[24];
@@ -837,7 +837,7 @@ namespace Syvatia.Plugin {
                 JObject json = JObject.Parse(File.ReadAllText(MmfDeviceConfigPath));
                 // True when any of the three forced-on flags is missing from the file or is not
                 // true. The file is then rewritten so it matches the forced values.
-                bool clearLegacyRow = json.Value<bool?>("Gp290V2Enabled") != true
+                bool rewriteForcedFlags = json.Value<bool?>("Gp290V2Enabled") != true
                     || json.Value<bool?>("Max01V2Enabled") != true
                     || json.Value<bool?>("CsdWideEnabled") != true;
                 // A missing key defaults HyperPole to enabled, while the other missing flags
@@ -865,7 +865,7 @@ namespace Syvatia.Plugin {
                 // The fields are assigned directly to avoid the setters' save and shared-memory
                 // writes, so the view has to be told about the changes separately.
                 NotifyMmfDevicePropertiesChanged();
-                if (clearLegacyRow) {
+                if (rewriteForcedFlags) {
                     SaveMmfDeviceConfig();
                 }
             } catch {
@@ -2748,11 +2748,11 @@ namespace Syvatia.Plugin {
                 return;
             }
 
-            byte indicatorBands = hidData[44];
+            byte middleBand = hidData[44];
             byte sideBands = hidData[45];
             lock (_dataLock) {
                 _gt300BandLeft = (byte)(sideBands & 0x0F);
-                _gt300BandMiddle = (byte)(indicatorBands & 0x0F);
+                _gt300BandMiddle = (byte)(middleBand & 0x0F);
                 _gt300BandRight = (byte)((sideBands >> 4) & 0x0F);
             }
         }
@@ -2767,22 +2767,20 @@ namespace Syvatia.Plugin {
                 return;
             }
 
-            byte indicatorBands = hidData[44];
-            byte sideBands = hidData[45];
-            byte upLeft = (byte)((indicatorBands >> 4) & 0x0F);
-            byte upRight = (byte)(indicatorBands & 0x0F);
-            byte downLeft = (byte)(sideBands & 0x0F);
-            byte downRight = (byte)((sideBands >> 4) & 0x0F);
+            byte upperBands = hidData[44];
+            byte lowerBands = hidData[45];
+            byte upRight = (byte)((upperBands >> 4) & 0x0F);
+            byte upLeft = (byte)(upperBands & 0x0F);
+            byte downLeft = (byte)(lowerBands & 0x0F);
+            byte downRight = (byte)((lowerBands >> 4) & 0x0F);
 
             lock (_dataLock) {
-                _max01BandIndex[0] = upRight;
-                _max01BandIndex[1] = downLeft;
-                _max01BandIndex[2] = downRight;
-                _max01BandIndex[3] = upLeft;
-                // The published UpLeft comes from the low nibble of byte 44, and UpRight from the
-                // high nibble.
-                _max01BandUpLeft = upRight;
-                _max01BandUpRight = upLeft;
+                _max01Bands[0] = upLeft;
+                _max01Bands[1] = downLeft;
+                _max01Bands[2] = downRight;
+                _max01Bands[3] = upRight;
+                _max01BandUpLeft = upLeft;
+                _max01BandUpRight = upRight;
                 _max01BandDownLeft = downLeft;
                 _max01BandDownRight = downRight;
             }
@@ -3792,15 +3790,15 @@ namespace Syvatia.Plugin {
             byte upRight;
             byte downLeft;
             byte downRight;
-            int a;
-            int b;
+            int downLeftBand;
+            int downRightBand;
             lock (_dataLock) {
                 upLeft = _max01BandUpLeft;
                 upRight = _max01BandUpRight;
                 downLeft = _max01BandDownLeft;
                 downRight = _max01BandDownRight;
-                a = _max01BandIndex[1];
-                b = _max01BandIndex[2];
+                downLeftBand = _max01Bands[1];
+                downRightBand = _max01Bands[2];
             }
 
             pluginManager.SetPropertyValue("Syvatia.MAX01.BandUpLeft", GetType(), upLeft);
@@ -3813,25 +3811,25 @@ namespace Syvatia.Plugin {
                 string leftPopupText;
                 string rightPopupText;
                 if (_max01BandSel == 2) {
-                    if (a < 1 || a > 12) {
+                    if (downLeftBand < 1 || downLeftBand > 12) {
                         pluginManager.SetPropertyValue("Syvatia.MAX01.EncoderRemapEnable", GetType(), 0);
                         // An out-of-range band publishes remap 0 and returns before the text
                         // properties are set, so those keep their last values.
                         return;
                     }
                     lock (_dataLock) {
-                        leftPopupText = _max01Popup[(a - 1) * 2];
-                        rightPopupText = _max01Popup[(a - 1) * 2 + 1];
+                        leftPopupText = _max01Popup[(downLeftBand - 1) * 2];
+                        rightPopupText = _max01Popup[(downLeftBand - 1) * 2 + 1];
                     }
                     pluginManager.SetPropertyValue("Syvatia.MAX01.EncoderRemapEnable", GetType(), 1);
                 } else {
-                    if (b < 1 || b > 12) {
+                    if (downRightBand < 1 || downRightBand > 12) {
                         pluginManager.SetPropertyValue("Syvatia.MAX01.EncoderRemapEnable", GetType(), 0);
                         return;
                     }
                     lock (_dataLock) {
-                        leftPopupText = _max01Popup[(b - 1) * 2];
-                        rightPopupText = _max01Popup[(b - 1) * 2 + 1];
+                        leftPopupText = _max01Popup[(downRightBand - 1) * 2];
+                        rightPopupText = _max01Popup[(downRightBand - 1) * 2 + 1];
                     }
                     pluginManager.SetPropertyValue("Syvatia.MAX01.EncoderRemapEnable", GetType(), 2);
                 }
