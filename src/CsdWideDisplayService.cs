@@ -72,8 +72,8 @@ namespace Syvatia.Plugin
 
         protected override int GetSendIntervalMs()
         {
-            // 33 ms gives about 30 sends per second (1000 / 33 ≈ 30.3).
-            return 33;
+            // Integer division gives 33 ms, about 30 sends per second.
+            return 1000 / FrameRateFps;
         }
 
         protected override bool CreateUsbDevice()

@@ -92,17 +92,13 @@ namespace Syvatia.Plugin
                 // The write result is ignored. The 200 ms wait runs inside the lock, so every
                 // other member blocks for that time.
                 hidDevice.WriteCommand("$simhubenable,1");
-                System.Threading.Thread.Sleep(SimhubEnableReleaseDelayMs);
+                Thread.Sleep(SimhubEnableReleaseDelayMs);
                 if (usbDevice == null)
                 {
                     // Created once and reused across failed opens.
                     usbDevice = new MmfJpegUsbDevice(targetSerialNumber, profile);
                 }
-                if (!usbDevice.Open())
-                {
-                    return false;
-                }
-                return true;
+                return usbDevice.Open();
             }
         }
 

@@ -135,8 +135,7 @@ namespace Syvatia.Plugin
                 IntPtr listPtr;
                 // Returns an ssize_t. A negative value is a libusb error code, and the empty list
                 // is returned; the outer finally still calls libusb_exit.
-                IntPtr listPtrLength = LibUsbNative.libusb_get_device_list(ctx, out listPtr);
-                long count = listPtrLength.ToInt64();
+                long count = LibUsbNative.libusb_get_device_list(ctx, out listPtr).ToInt64();
                 
                 if (count < 0) return devices;
 
@@ -198,7 +197,7 @@ namespace Syvatia.Plugin
                 }
 
                 // Opens the first device that matches the vendor and product ids.
-                handle = LibUsbNative.libusb_open_device_with_vid_pid(context, (ushort)_profile.VendorId, (ushort)_profile.ProductId);
+                handle = LibUsbNative.libusb_open_device_with_vid_pid(context, _profile.VendorId, _profile.ProductId);
                 if (handle == IntPtr.Zero)
                 {
                     CloseContextOnly();

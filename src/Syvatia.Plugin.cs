@@ -1232,7 +1232,7 @@ namespace Syvatia.Plugin {
                 _nextHyperpoleRegistrationUtc = now.AddSeconds(1);
                 var connectedDevices = MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Hyperpole);
                 // When nothing is connected, null is passed and nothing is registered.
-                cooperation.RegisterHyperpoleDevice(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
+                cooperation.RegisterHyperpoleDevice(connectedDevices.Count > 0 ? connectedDevices[0] : null);
             }
 
             SyvatiaSimhubPluginCooperation.SwitchState state;
@@ -1350,7 +1350,7 @@ namespace Syvatia.Plugin {
             if (now >= _nextMax01V2RegistrationUtc) {
                 _nextMax01V2RegistrationUtc = now.AddSeconds(1);
                 var connectedDevices = MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Max01V2);
-                cooperation.RegisterMax01V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
+                cooperation.RegisterMax01V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : null);
             }
 
             SyvatiaSimhubPluginCooperation.SwitchState state;
@@ -1449,7 +1449,7 @@ namespace Syvatia.Plugin {
             if (now >= _nextGp290V2RegistrationUtc) {
                 _nextGp290V2RegistrationUtc = now.AddSeconds(1);
                 var connectedDevices = MmfRgb565UsbDevice.EnumerateConnectedDevices(MmfRgb565DeviceProfile.Gp290V2);
-                cooperation.RegisterGp290V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : default(MmfRgb565UsbDevice.ConnectedDeviceInfo));
+                cooperation.RegisterGp290V2Device(connectedDevices.Count > 0 ? connectedDevices[0] : null);
             }
 
             SyvatiaSimhubPluginCooperation.SwitchState state;
@@ -1555,7 +1555,7 @@ namespace Syvatia.Plugin {
                 bool present = MmfJpegDevice.EnumerateConnectedDevices(MmfJpegDeviceProfile.Apex310).Count > 0;
                 cooperation.RegisterApex310Device(present
                     ? new MmfJpegUsbDevice.ConnectedDeviceInfo { DeviceId = MmfJpegDeviceProfile.Apex310.DeviceKey, DeviceName = "310 APEX" }
-                    : default(MmfJpegUsbDevice.ConnectedDeviceInfo));
+                    : null);
                 if (!present) {
                     ReleaseApex310DisplayService();
                 }
@@ -1639,7 +1639,7 @@ namespace Syvatia.Plugin {
                 bool present = MmfJpegDevice.EnumerateConnectedDevices(MmfJpegDeviceProfile.Gt300).Count > 0;
                 cooperation.RegisterGt300Device(present
                     ? new MmfJpegUsbDevice.ConnectedDeviceInfo { DeviceId = MmfJpegDeviceProfile.Gt300.DeviceKey, DeviceName = "300 GT" }
-                    : default(MmfJpegUsbDevice.ConnectedDeviceInfo));
+                    : null);
                 if (!present) {
                     ReleaseGt300DisplayService();
                 }

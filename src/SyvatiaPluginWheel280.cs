@@ -204,8 +204,8 @@ namespace Syvatia.Plugin {
         /// Write failures are counted but not logged; reply failures are logged.
         /// </summary>
         internal bool SyncWheel280FrPopupTexts(out string[] texts, out bool[] syncedBands) {
-            syncedBands = new bool[6];
-            bool all = true;
+            syncedBands = new bool[Wheel280FrMiddleBandCount];
+            bool allSynced = true;
             Interlocked.Increment(ref _wheel280FrManualCommandDepth);
             try {
                 lock (_wheel280FrCommandLock) {
@@ -217,13 +217,13 @@ namespace Syvatia.Plugin {
                     for (int band = 1; band <= Wheel280FrMiddleBandCount; band++) {
                         byte[] command = Encoding.ASCII.GetBytes("$bandsw_charget,2," + band.ToString("D2"));
                         if (IsStopping || !_wheel280FrWriter.WriteOutputReport(2, command, 100)) {
-                            all = false;
+                            allSynced = false;
                             continue;
                         }
                         byte[] response = _wheel280FrWriter.ReadReport(100);
                         string left, right;
                         if (!TryParseBandPopupResponse(band, response, out left, out right, true)) {
-                            all = false;
+                            allSynced = false;
                             Logging.Current.Error("Syvatia Plugin 280 FR sync failed for band " + band);
                             continue;
                         }
@@ -239,7 +239,7 @@ namespace Syvatia.Plugin {
                 Interlocked.Decrement(ref _wheel280FrManualCommandDepth);
             }
             texts = GetWheel280FrPopupTexts();
-            return all;
+            return allSynced;
         }
 
         /// <summary>
