@@ -1,20 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using System.Drawing;
 using System.Diagnostics;
 using System.Drawing.Imaging;
-using Syvatia.Plugin.Properties;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json;
 
 namespace Syvatia.Plugin
 {
@@ -286,7 +282,6 @@ namespace Syvatia.Plugin
         /// </summary>
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            return;
         }
 
         /// <summary>
@@ -761,13 +756,13 @@ namespace Syvatia.Plugin
             {
                 // The relative path resolves against the process working directory, which is why
                 // the log lines print Environment.CurrentDirectory.
-                File.WriteAllText("Syvatia.Plugin.Max01.json", jsonData.ToString());
-                SimHub.Logging.Current.Info("Syvatia Plugin Max01 Settings file saved to : " + Environment.CurrentDirectory + "\\Syvatia.Plugin.Max01.json");
+                File.WriteAllText(SyvatiaPlugin.Max01ConfigPath, jsonData.ToString());
+                SimHub.Logging.Current.Info("Syvatia Plugin Max01 Settings file saved to : " + Environment.CurrentDirectory + "\\" + SyvatiaPlugin.Max01ConfigPath);
                 max01_operation_status.Text = "Save complete";
             }
             catch
             {
-                SimHub.Logging.Current.Error("Syvatia Plugin Max01 Settings file - Cannot create or write settings file: " + Environment.CurrentDirectory + "\\Syvatia.Plugin.Max01.json");
+                SimHub.Logging.Current.Error("Syvatia Plugin Max01 Settings file - Cannot create or write settings file: " + Environment.CurrentDirectory + "\\" + SyvatiaPlugin.Max01ConfigPath);
                 max01_operation_status.Text = "Save failed";
             }
             finally
@@ -1545,7 +1540,7 @@ namespace Syvatia.Plugin
         {
             try
             {
-                JObject jsonData = JObject.Parse(File.ReadAllText("Syvatia.Plugin.Max01.json"));
+                JObject jsonData = JObject.Parse(File.ReadAllText(SyvatiaPlugin.Max01ConfigPath));
                 for (int row = 1; row < 13; ++row)
                 {
                     var textBox = max01_grid.Children.OfType<TextBox>().FirstOrDefault(x => Grid.GetRow(x) == row && Grid.GetColumn(x) == 1);
@@ -1563,7 +1558,7 @@ namespace Syvatia.Plugin
         /// Remembers the General tab's vertical scroll position while other tabs are shown.
         /// </summary>
         private double generalScrollOffset = 0;
-        private void SHTabControl_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void SHTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // SelectionChanged bubbles up from any selector inside the tabs. Only events raised by
             // this tab control are handled.
@@ -1597,9 +1592,7 @@ namespace Syvatia.Plugin
             var filePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/2/f/83/SYVATIA GT v1.2.simhubdash", NetDownload.GetSafeSavePath("GT v1.2.simhubdash"));
             if (filePath != null)
             {
-                // The path is rebuilt from the same file name used for the download. The two names
-                // must stay identical or a different file would be opened.
-                NetDownload.RunFile(NetDownload.GetSafeSavePath("GT v1.2.simhubdash"));
+                NetDownload.RunFile(filePath);
             }
         }
 
@@ -1608,7 +1601,7 @@ namespace Syvatia.Plugin
             var filePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/a/a/4c/SYVATIA HYPER CAR v1.0.simhubdash", NetDownload.GetSafeSavePath("HYPER CAR v1.0.simhubdash"));
             if (filePath != null)
             {
-                NetDownload.RunFile(NetDownload.GetSafeSavePath("HYPER CAR v1.0.simhubdash"));
+                NetDownload.RunFile(filePath);
             }
         }
 
@@ -1622,10 +1615,9 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/c/f/4f/Syvatia 300 GT Themes Pack V1.1.rar", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("Syvatia 300 GT Themes Pack V1.1.rar");
                 // The path is quoted because the file name contains spaces, which would otherwise
                 // split the Explorer argument.
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1635,8 +1627,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/1/8/7a/Syvatia Max 01 Themes Pack V1.1.rar", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("Syvatia Max 01 Themes Pack V1.1.rar");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1646,8 +1637,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/e/2/09/Syvatia 290 GP Themes Pack V1.2.rar", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("Syvatia 290 GP Themes Pack V1.2.rar");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1659,8 +1649,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/6/2/d4/Any Game - SYVATIA  MAX01 TELEMETRY- V0.6 BETA -by Kiro.ledsprofile", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("MAX 01 LED Profile (Kiro Custom) V0.6.ledsprofile");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1670,8 +1659,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/3/8/78/SYVATIA 300GT LED Profile V1.6 - Individual (ungrouped).ledsprofile", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("300GT LED Profile V1.6 - Individual (ungrouped).ledsprofile");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1681,8 +1669,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/3/f/73/300 GT SimHub Rotary Position.zip", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("300 GT SimHub Rotary Position.zip");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1695,7 +1682,7 @@ namespace Syvatia.Plugin
             var filePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/b/a/48/SYVATIA STRONG PINK.simhubdash", NetDownload.GetSafeSavePath("SYVATIA STRONG PINK.simhubdash"));
             if (filePath != null)
             {
-                NetDownload.RunFile(NetDownload.GetSafeSavePath("SYVATIA STRONG PINK.simhubdash"));
+                NetDownload.RunFile(filePath);
             }
         }
 
@@ -1728,8 +1715,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/5/4/09/Syvatia CSD Nano Spring V1.1.zip", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("Syvatia CSD Nano Spring V1.1.zip");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
@@ -1782,8 +1768,7 @@ namespace Syvatia.Plugin
             var downloadedFilePath = await NetDownload.DownloadFileAsync("https://downloads.example/file/2/3/6f/MAX 01 SimHub Encoders Remap overlay.zip", filePath);
             if (downloadedFilePath != null)
             {
-                string folderPath = NetDownload.GetSafeSavePath("MAX 01 SimHub Encoders Remap overlay.zip");
-                System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{folderPath}\"");
+                Process.Start("explorer.exe", $"/select,\"{filePath}\"");
             }
         }
 
