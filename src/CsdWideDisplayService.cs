@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Threading;
-using log4net;
 
 namespace Syvatia.Plugin
 {
@@ -283,7 +281,7 @@ namespace Syvatia.Plugin
                 hasLastFrameHash = false;
                 // -1 never matches a generation, because generations start at 0 and are at least 1
                 // after the first open.
-                lastFullFrameUsbGeneration = -1;
+                lastFrameUsbGeneration = -1;
             }
         }
 
@@ -393,7 +391,7 @@ namespace Syvatia.Plugin
                 // Skip only when a valid hash exists, it was sent on this same connection, and the
                 // content matches.
                 return hasLastFrameHash
-                    && lastFullFrameUsbGeneration == generation
+                    && lastFrameUsbGeneration == generation
                     && lastFrameHash == frameHash;
             }
         }
@@ -404,7 +402,7 @@ namespace Syvatia.Plugin
             {
                 lastFrameHash = frameHash;
                 hasLastFrameHash = true;
-                lastFullFrameUsbGeneration = generation;
+                lastFrameUsbGeneration = generation;
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using log4net;
 
 namespace Syvatia.Plugin
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace Syvatia.Plugin
 {
     internal static class MmfFrameHash

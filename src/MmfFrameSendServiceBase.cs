@@ -41,7 +41,7 @@ namespace Syvatia.Plugin
         protected int sentFrameCount;
         protected ulong lastFrameHash;
         protected bool hasLastFrameHash;
-        protected int lastFullFrameUsbGeneration = -1;
+        protected int lastFrameUsbGeneration = -1;
 
         /// <summary>
         /// Raised on the thread that found the disconnect, never on the send loop. The handler
@@ -209,7 +209,7 @@ namespace Syvatia.Plugin
             bool duplicate;
             lock (frameHashLock)
             {
-                duplicate = hasLastFrameHash && lastFullFrameUsbGeneration == generation && lastFrameHash == frameHash;
+                duplicate = hasLastFrameHash && lastFrameUsbGeneration == generation && lastFrameHash == frameHash;
             }
             if (duplicate)
             {
@@ -226,7 +226,7 @@ namespace Syvatia.Plugin
             {
                 lastFrameHash = frameHash;
                 hasLastFrameHash = true;
-                lastFullFrameUsbGeneration = generation;
+                lastFrameUsbGeneration = generation;
             }
         }
 
@@ -236,7 +236,7 @@ namespace Syvatia.Plugin
             {
                 lastFrameHash = 0;
                 hasLastFrameHash = false;
-                lastFullFrameUsbGeneration = -1;
+                lastFrameUsbGeneration = -1;
             }
         }
 

@@ -7,14 +7,13 @@ namespace Syvatia.Plugin
 {
     /// <summary>
     /// The USB side of a JPEG display. Each frame goes out as a 14-byte control header in the
-    /// RGB565 layout, with the JPEG's byte count, followed by a bulk transfer of the JPEG. The code
-    /// gives no JPEG header: the layout, function 3, the interface and the timeout are chosen.
+    /// RGB565 layout, with the JPEG's byte count, followed by a bulk transfer of the JPEG.
     /// </summary>
     internal sealed class MmfJpegUsbDevice : MmfUsbDeviceBase
     {
         private const byte JpegFunction = 3;
         /// <summary>
-        /// Chosen: interface 1, leaving interface 0 to the HID command channel.
+        /// Interface 1, leaving interface 0 to the HID command channel.
         /// </summary>
         private const int UsbInterfaceIndex = 1;
         private const uint TransferTimeoutMs = 1000;

@@ -145,7 +145,7 @@ namespace Syvatia.Plugin
             // A partial draw is compared against the panel, so it needs a whole frame sent on
             // this connection first.
             byte[] panel = panelRgb565;
-            bool wholeFrame = !PartialDrawEnabled || panel == null || !hasLastFrameHash || lastFullFrameUsbGeneration != generation;
+            bool wholeFrame = !PartialDrawEnabled || panel == null || !hasLastFrameHash || lastFrameUsbGeneration != generation;
             int x = 0;
             int y = 0;
             int rectWidth = profile.NativeWidth;

@@ -144,26 +144,26 @@ namespace Syvatia.Plugin
 
         private static bool IsWindowsExecutable(string path)
         {
-            using (var stream = new BinaryReader(File.OpenRead(path)))
+            using (var reader = new BinaryReader(File.OpenRead(path)))
             {
-                if (stream.BaseStream.Length < 64 || stream.ReadUInt16() != 0x5A4D)
+                if (reader.BaseStream.Length < 64 || reader.ReadUInt16() != 0x5A4D)
                 {
                     return false;
                 }
 
-                stream.BaseStream.Position = 60;
-                var peOffset = stream.ReadInt32();
-                if (peOffset < 64 || peOffset > stream.BaseStream.Length - 24)
+                reader.BaseStream.Position = 60;
+                var peOffset = reader.ReadInt32();
+                if (peOffset < 64 || peOffset > reader.BaseStream.Length - 24)
                 {
                     return false;
                 }
-                stream.BaseStream.Position = peOffset;
-                if (stream.ReadUInt32() != 0x00004550)
+                reader.BaseStream.Position = peOffset;
+                if (reader.ReadUInt32() != 0x00004550)
                 {
                     return false;
                 }
-                stream.BaseStream.Position = peOffset + 22;
-                var characteristics = stream.ReadUInt16();
+                reader.BaseStream.Position = peOffset + 22;
+                var characteristics = reader.ReadUInt16();
                 return (characteristics & 0x0002) != 0 && (characteristics & 0x2000) == 0;
             }
         }

@@ -12,7 +12,7 @@ namespace Syvatia.Plugin
         private const int DeviceSlotCount = 10;
         private const int HeaderStructVersion = 3;
         /// <summary>
-        /// Chosen: SimHub may stop rendering for a requester whose ReadCount stays unchanged this
+        /// SimHub may stop rendering for a requester whose ReadCount stays unchanged this
         /// long; the keep-alive bumps it every 30 ms.
         /// </summary>
         private const int RequestReadTimeoutMs = 2000;
@@ -89,7 +89,7 @@ namespace Syvatia.Plugin
                 header->StructVersion = HeaderStructVersion;
                 header->RequestedRenderWidthPixels = width;
                 header->RequestedRenderHeightPixels = height;
-                // Chosen: double buffering, which TryReadFrame's buffer rule expects.
+                // Double buffering, which TryReadFrame's buffer rule expects.
                 header->RequestDoubleBuffer = true;
                 FixedAsciiBufferHelper.Clear(header->StartupDashboard, 128);
                 header->RequestedTouchMode = TouchMode.Unchanged;

@@ -1,10 +1,8 @@
 using System;
 using System.IO.MemoryMappedFiles;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using SimHub.Plugins;
 
 namespace Syvatia.Plugin
 {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Text.RegularExpressions;
 using GameReaderCommon;
-using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SimHub;

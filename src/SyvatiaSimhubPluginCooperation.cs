@@ -5,7 +5,6 @@ using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using Newtonsoft.Json;
 
 namespace Syvatia.Plugin
 {
