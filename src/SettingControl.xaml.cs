@@ -101,7 +101,7 @@ namespace Syvatia.Plugin
                 for (var column = 1; column <= 2; column++)
                 {
                     // Same rules as the 300 GT boxes: at most 4 characters, forced to uppercase,
-                    // and seeded through the 300 GT normalizer.
+                    // and seeded through the four-character normalizer.
                     var textBox = new TextBox
                     {
                         Text = SyvatiaPlugin.NormalizeFourCharPopupText(texts[(row - 1) * 2 + column - 1]),
@@ -343,7 +343,7 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// Adds one band box limited to 4 uppercase letters or digits. Its initial text passes
-        /// through the 300 GT normalizer.
+        /// through the four-character normalizer.
         /// </summary>
         private void AddGt300TextBox(int row, int column, string text)
         {
@@ -417,7 +417,7 @@ namespace Syvatia.Plugin
 
         /// <summary>
         /// Builds the 310 APEX grid with the same layout and rules as the 300 GT grid. That
-        /// includes the 300 GT normalizer and the 4-character limit.
+        /// includes the four-character normalizer and the 4-character limit.
         /// </summary>
         private void InitializeApex310Grid()
         {
